@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Media;
+
+namespace App.Core.Services
+{
+    /// <summary>
+    /// Maps typeface names to font families loaded from embedded font files, caching each
+    /// successful lookup; failed lookups are not cached, so they are retried on every call.
+    /// </summary>
+    public static class WorkingFontLocator
+    {
+        private static readonly Dictionary<string, FontFamily> Cache = new();
+
+        public static IReadOnlyDictionary<string, string> EmbeddedFontPaths
+        {
+            get => _embeddedFontPaths;
+            // Replacing the map clears the cache so no family from the previous package outlives
+            // it.
+            set { _embeddedFontPaths = value; Cache.Clear(); }
+        }
+        private static IReadOnlyDictionary<string, string> _embeddedFontPaths = new Dictionary<string, string>();
+
+        public static FontFamily? Resolve(string typefaceName)
+        {
+            if (typefaceName == null) return null;
+            if (Cache.TryGetValue(typefaceName, out var cached)) return cached;
+
+            if (!EmbeddedFontPaths.TryGetValue(typefaceName, out var absPath) || !File.Exists(absPath))
+                return null;
+
+            var dir = Path.GetDirectoryName(absPath)!;
+            var folderUri = new Uri(dir + Path.DirectorySeparatorChar, UriKind.Absolute);
+            
+            // Loads whichever family comes first from the file's whole folder, not necessarily the
+            // named file.
+            var family = Fonts.GetFontFamilies(folderUri).FirstOrDefault();
+            if (family is null) return null;
+
+            Cache[typefaceName] = family;
+            return family;
+        }
+    }
+}
