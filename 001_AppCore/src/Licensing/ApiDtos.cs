@@ -32,3 +32,60 @@ public record ValidateRequest(
 
 public record DevicesRequest(
     [property: JsonPropertyName("license_key")] string LicenseKey);
+
+public record DeactivateDeviceRequest(
+    [property: JsonPropertyName("license_key")] string LicenseKey,
+    [property: JsonPropertyName("fingerprint")] string FingerprintToRemove);
+
+/// <summary>
+/// A trial is granted as a token, validated at launch like an activated licence's.
+/// </summary>
+public class TrialStartResponse
+{
+    [JsonPropertyName("token")] public string Token { get; set; } = "";
+}
+
+/// <summary>
+/// The token is what <see cref="ValidateRequest"/> sends back on later launches.
+/// </summary>
+public class ActivateResponse
+{
+    [JsonPropertyName("token")] public string Token { get; set; } = "";
+}
+
+public class ValidateResponse
+{
+    [JsonPropertyName("valid")] public bool Valid { get; set; }
+}
+
+public class DevicesResponse
+{
+    [JsonPropertyName("devices")] public List<AccountDevice> Devices { get; set; } = new();
+}
+
+public class DeactivateDeviceResponse
+{
+}
+
+/// <summary>
+/// Dates stay strings: the account screen parses them itself and shows nothing for bad ones.
+/// </summary>
+public class AccountInfoResponse
+{
+    [JsonPropertyName("customer_name")] public string CustomerName { get; set; } = "";
+    [JsonPropertyName("customer_email")] public string CustomerEmail { get; set; } = "";
+    [JsonPropertyName("customer_phone_masked")] public string? CustomerPhoneMasked { get; set; }
+    [JsonPropertyName("plan_type")] public string PlanType { get; set; } = "";
+    [JsonPropertyName("expires_at")] public string? ExpiresAt { get; set; }
+    [JsonPropertyName("has_ai_addon")] public bool HasAiAddon { get; set; }
+    [JsonPropertyName("ai_addon_expires_at")] public string? AiAddonExpiresAt { get; set; }
+    [JsonPropertyName("devices")] public List<AccountDevice> Devices { get; set; } = new();
+}
+
+public class AccountDevice
+{
+    [JsonPropertyName("device_name")] public string? DeviceName { get; set; }
+    [JsonPropertyName("fingerprint_suffix")] public string FingerprintSuffix { get; set; } = "";
+    [JsonPropertyName("activated_at")] public string? ActivatedAt { get; set; }
+    [JsonPropertyName("last_seen_at")] public string? LastSeenAt { get; set; }
+}

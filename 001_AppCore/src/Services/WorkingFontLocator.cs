@@ -12,20 +12,25 @@ namespace App.Core.Services
     /// </summary>
     public static class WorkingFontLocator
     {
-        private static readonly Dictionary<string, FontFamily> Cache = new();
+        /// <summary>
+        /// Created on the first Resolve, so reading or replacing the font map (every deck save
+        /// does) never loads the WPF font types.
+        /// </summary>
+        private static Dictionary<string, FontFamily>? Cache;
 
         public static IReadOnlyDictionary<string, string> EmbeddedFontPaths
         {
             get => _embeddedFontPaths;
             // Replacing the map clears the cache so no family from the previous package outlives
             // it.
-            set { _embeddedFontPaths = value; Cache.Clear(); }
+            set { _embeddedFontPaths = value; Cache = null; }
         }
         private static IReadOnlyDictionary<string, string> _embeddedFontPaths = new Dictionary<string, string>();
 
         public static FontFamily? Resolve(string typefaceName)
         {
             if (typefaceName == null) return null;
+            Cache ??= new();
             if (Cache.TryGetValue(typefaceName, out var cached)) return cached;
 
             if (!EmbeddedFontPaths.TryGetValue(typefaceName, out var absPath) || !File.Exists(absPath))
