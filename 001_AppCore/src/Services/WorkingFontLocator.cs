@@ -13,24 +13,25 @@ namespace App.Core.Services
     public static class WorkingFontLocator
     {
         /// <summary>
-        /// Created on the first Resolve, so reading or replacing the font map (every deck save
-        /// does) never loads the WPF font types.
+        /// Created on the first Resolve after the map changes, so reading or replacing the font
+        /// map (every deck save and open does) never loads the WPF font types.
         /// </summary>
         private static Dictionary<string, FontFamily>? Cache;
+        private static bool _cacheStale;
 
         public static IReadOnlyDictionary<string, string> EmbeddedFontPaths
         {
             get => _embeddedFontPaths;
             // Replacing the map clears the cache so no family from the previous package outlives
             // it.
-            set { _embeddedFontPaths = value; Cache = null; }
+            set { _embeddedFontPaths = value; _cacheStale = true; }
         }
         private static IReadOnlyDictionary<string, string> _embeddedFontPaths = new Dictionary<string, string>();
 
         public static FontFamily? Resolve(string typefaceName)
         {
             if (typefaceName == null) return null;
-            Cache ??= new();
+            if (Cache == null || _cacheStale) { Cache = new(); _cacheStale = false; }
             if (Cache.TryGetValue(typefaceName, out var cached)) return cached;
 
             if (!EmbeddedFontPaths.TryGetValue(typefaceName, out var absPath) || !File.Exists(absPath))
