@@ -44,7 +44,7 @@ internal class PptxEmbeddedFontExtractor
 
             // Only the first style slot found is extracted, so one file represents the whole
             // group.
-            if (presentationPart.GetPartById(fontId) is not FontPart fontPart) continue;
+            if (!presentationPart.TryGetPartById(fontId, out var part) || part is not FontPart fontPart) continue;
 
             using var stream = fontPart.GetStream();
             using var buffer = new MemoryStream();

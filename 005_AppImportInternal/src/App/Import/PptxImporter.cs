@@ -43,7 +43,7 @@ public class PptxImporter
         foreach (var slideId in slideIds)
         {
             var relId = slideId.RelationshipId?.Value;
-            if (relId == null || presentationPart.GetPartById(relId) is not SlidePart slidePart)
+            if (relId == null || !presentationPart.TryGetPartById(relId, out var part) || part is not SlidePart slidePart)
             {
                 skipped.Add($"slide {order + 1}: could not be opened, skipped");
                 order++;
