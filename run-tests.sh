@@ -5,9 +5,21 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 dotnet build App.slnx -nologo -v q
+dotnet build stubs/LicenseServer -nologo -v q
 
 work=$(mktemp -d)
 export HOME="$work/home" XDG_CONFIG_HOME="$work/home/.config" TMPDIR="$work/tmp" DOTNET_CLI_HOME="$work/home"
 mkdir -p "$XDG_CONFIG_HOME" "$TMPDIR"
 
-dotnet test tests/App.Tests --no-build -nologo
+# Licence stand-in (stubs/LicenseServer): started on a free local port, stopped on exit. A second,
+# filtered run points the client at a closed port for the unreachable-server test.
+free_port() { python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
+license_port=$(free_port)
+dotnet stubs/LicenseServer/bin/Debug/net10.0/LicenseServer.dll --urls "http://127.0.0.1:$license_port" >"$work/license-server.log" 2>&1 &
+license_pid=$!
+trap 'kill "$license_pid" 2>/dev/null || true' EXIT
+export LICENSE_SERVER_URL="http://127.0.0.1:$license_port"
+for _ in $(seq 100); do curl -s -o /dev/null "$LICENSE_SERVER_URL" && break; sleep 0.2; done
+LICENSE_SERVER_URL="http://127.0.0.1:$(free_port)" dotnet test tests/App.Tests --no-build -nologo --filter "Server=Unreachable"
+
+dotnet test tests/App.Tests --no-build -nologo --filter "Server!=Unreachable"

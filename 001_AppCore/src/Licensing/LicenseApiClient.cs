@@ -20,7 +20,7 @@ public class LicenseApiClient
     /// </summary>
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://license-server.example"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("LICENSE_SERVER_URL") ?? "https://license-server.example"),
         Timeout = TimeSpan.FromSeconds(8),
     };
 
