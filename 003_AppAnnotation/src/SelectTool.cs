@@ -55,7 +55,8 @@ public class SelectTool : IAnnotationTool
 		BottomRight,
 		Bottom,
 		BottomLeft,
-		Left
+		Left,
+		None
 	}
 
 	/// <summary>

@@ -103,6 +103,10 @@ public static class TransitionPlayer
                 Fade(incoming, 0, 1);
                 Zoom(incoming, 0.6, 1);
                 break;
+            // None animates nothing, so onComplete runs at once below and the slide changes
+            // instantly.
+            case TransitionType.None:
+                break;
             case TransitionType.Fade:
             default:
                 Fade(outgoing, 1, 0);

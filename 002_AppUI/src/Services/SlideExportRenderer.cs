@@ -51,8 +51,7 @@ public static class SlideExportRenderer
         RevealController.ApplyState(
             slide,
             RevealController.MaxRevealStep(slide),
-            canvas.GetElementVisual,
-            animate: false);
+            canvas.GetElementVisual);
         canvas.UpdateLayout();
 
         // Media must be initialized before waiting, or readiness would never be reported.

@@ -756,7 +756,7 @@ public partial class PresentWindow : Window
         // the first canvas has its visuals.
         canvas.Loaded += (_, _) =>
         {
-            RevealController.ApplyState(slide, _viewModel.RevealStep, canvas.GetElementVisual, skipAnimation: true);
+            RevealController.ApplyState(slide, _viewModel.RevealStep, canvas.GetElementVisual);
             _annotationToolbox.Apply(canvas.AnnotationCanvas);
         };
     }
@@ -788,11 +788,11 @@ public partial class PresentWindow : Window
         _toolbar.SetSelectionLocked(false);
         incoming.Content = newCanvas;
         // Reveal state and tool settings are applied only after Loaded. GetElementVisual and
-        // AnnotationCanvas need the canvas's visual tree to exist first. skipAnimation makes the
-        // slide appear already at its initial step.
+        // AnnotationCanvas need the canvas's visual tree to exist first. ApplyState sets every
+        // element at once, so the slide appears already at its initial step.
         newCanvas.Loaded += (_, _) =>
         {
-            RevealController.ApplyState(e.NewSlide, e.InitialRevealStep, newCanvas.GetElementVisual, skipAnimation: true);
+            RevealController.ApplyState(e.NewSlide, e.InitialRevealStep, newCanvas.GetElementVisual);
             _annotationToolbox.Apply(newCanvas.AnnotationCanvas);
         };
 

@@ -87,9 +87,9 @@ public partial class SlideCanvas
             case App.Annotation.UndoKind.Erase:
                 RemoveModels(entry.Strokes);
                 break;
-            // Applying a split removes the whole strokes and inserts the fragments in their place.
-            // CutReplace below does the reverse. A null fragment list counts as empty.
-            case App.Annotation.UndoKind.Split:
+            // Applying a partial erase removes the whole strokes and inserts the fragments in their
+            // place. UndoPartialErase below does the reverse. A null fragment list counts as empty.
+            case App.Annotation.UndoKind.PartialErase:
                 RemoveModels(entry.Strokes);
                 foreach (AnnotationStroke fragment in entry.Fragments ?? Array.Empty<AnnotationStroke>())
                 {
@@ -97,7 +97,7 @@ public partial class SlideCanvas
                 }
 
                 break;
-            case App.Annotation.UndoKind.CutReplace:
+            case App.Annotation.UndoKind.UndoPartialErase:
                 RemoveModels(entry.Fragments ?? Array.Empty<AnnotationStroke>());
                 foreach (AnnotationStroke model in entry.Strokes)
                 {
@@ -110,13 +110,13 @@ public partial class SlideCanvas
                 break;
             // Elements go back to their snapshot first, and then the strokes listed for clearing
             // are removed.
-            case App.Annotation.UndoKind.Restore:
+            case App.Annotation.UndoKind.RestoreOriginal:
                 ApplyOriginalSnapshotToElements();
                 RemoveModels(GetStrokesToClearOnRestore());
                 break;
             // Only geometry and text metrics are copied back. An element that is no longer on the
             // slide is skipped without any error.
-            case App.Annotation.UndoKind.ElementLayout:
+            case App.Annotation.UndoKind.UndoRestoreOriginal:
                 foreach (ElementGeometrySnapshot geometry in entry.ElementGeometry ?? Array.Empty<ElementGeometrySnapshot>())
                 {
                     SlideElement? target = Slide.Elements.FirstOrDefault(e => e.Id == geometry.ElementId);
@@ -138,7 +138,7 @@ public partial class SlideCanvas
                 }
 
                 break;
-            case App.Annotation.UndoKind.ElementAdd:
+            case App.Annotation.UndoKind.InsertElement:
                 foreach (SlideElement element in entry.Elements ?? Array.Empty<SlideElement>())
                 {
                     // The id check keeps a repeated add from inserting the same element twice.
@@ -149,7 +149,7 @@ public partial class SlideCanvas
                 }
 
                 break;
-            case App.Annotation.UndoKind.ElementDelete:
+            case App.Annotation.UndoKind.RemoveElement:
                 foreach (SlideElement element in entry.Elements ?? Array.Empty<SlideElement>())
                 {
                     SlideElement? target = Slide.Elements.FirstOrDefault(e => e.Id == element.Id);
