@@ -37,7 +37,7 @@ public class UpdateService
     // The version check uses a short timeout; the installer download gets a long one.
     private static readonly HttpClient VersionCheckHttp = new()
     {
-        BaseAddress = new Uri("https://updates.example"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "https://updates.example"),
         Timeout = TimeSpan.FromSeconds(8),
     };
     /// <summary>
