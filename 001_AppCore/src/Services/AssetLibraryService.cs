@@ -235,7 +235,7 @@ public class AssetLibraryService : IAssetLibraryService
     /// <summary>
     /// Classifies a file's extension into the asset library's own item kind.
     /// </summary>
-    private static AssetKind? ClassifyKind(string extension)
+    public static AssetKind? ClassifyKind(string extension)
     {
         var ext = extension.ToLowerInvariant();
         // GIF is checked first as its own kind, separate from still images and video.

@@ -97,7 +97,7 @@ public partial class PresentToolbar : UserControl
             UpdateActiveVisual();
             var settings = GetPenStyleSettings();
             _penOptionsPanel.SetState(settings.Color, settings.Thickness, _penStyle,
-                penStyleSelectorVisible: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
+                glowOn: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
         };
 
         _highlighterOptionsPanel.Configure(HighlighterTool.ColorPresets);
@@ -245,7 +245,7 @@ public partial class PresentToolbar : UserControl
         {
             var settings = GetPenStyleSettings();
             _penOptionsPanel.SetState(settings.Color, settings.Thickness, _penStyle,
-                penStyleSelectorVisible: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
+                glowOn: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
         }
         if (_highlighterOptionsPanel.Visibility == Visibility.Visible)
             _highlighterOptionsPanel.SetState(_toolbox.Highlighter.Color, _toolbox.Highlighter.ThicknessPx, ToolType.Pen, _toolbox.Highlighter.GlowMode);
@@ -379,7 +379,7 @@ public partial class PresentToolbar : UserControl
 
         var settings = GetPenStyleSettings();
         _penOptionsPanel.SetState(settings.Color, settings.Thickness, _penStyle,
-            penStyleSelectorVisible: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
+            glowOn: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
         UpdateActiveVisual();
     }
 
@@ -387,7 +387,7 @@ public partial class PresentToolbar : UserControl
     {
         var settings = GetPenStyleSettings();
         _penOptionsPanel.SetState(settings.Color, settings.Thickness, _penStyle,
-            penStyleSelectorVisible: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
+            glowOn: false, settings.InvertedColor, settings.InvertedThickness, settings.Invert);
         // The panel must be Visible and laid out before positioning, because a collapsed element
         // reports ActualWidth and ActualHeight of 0.
         _penOptionsPanel.Visibility = Visibility.Visible;

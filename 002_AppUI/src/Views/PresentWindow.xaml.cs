@@ -725,10 +725,10 @@ public partial class PresentWindow : Window
         if (targetIndex < 0) return;
 
         // The name and the comparison are at odds. The value is true when the target comes before
-        // the current slide, and it is passed as the third argument of GoToSlide, the parameter
-        // that Enter-key navigation names isBacklink.
+        // the current slide, and it is passed as enterFullyRevealed, so going back shows the slide
+        // fully revealed as Previous does.
         bool outgoingIsForward = targetIndex < _viewModel.CurrentSlideIndex;
-        _viewModel.GoToSlide(targetIndex, toExhibitFinale: false, outgoingIsForward);
+        _viewModel.GoToSlide(targetIndex, useConfiguredTransition: false, outgoingIsForward);
         ToggleSlideFilmstrip();
     }
 
@@ -986,7 +986,7 @@ public partial class PresentWindow : Window
                     // index 11. The index is passed on without any range check here. The buffer is
                     // cleared whether or not the navigation ran.
                     int targetIndex = targetDisplayNo - 1;
-                    _viewModel.GoToSlide(targetIndex, toExhibitFinale: false, isBacklink: targetIndex < _viewModel.CurrentSlideIndex);
+                    _viewModel.GoToSlide(targetIndex, useConfiguredTransition: false, enterFullyRevealed: targetIndex < _viewModel.CurrentSlideIndex);
                 }
                 _goToSlideBuffer = "";
                 HideGoToSlideBuffer();

@@ -12,7 +12,6 @@ using App.Annotation;
 using App.Core.Models;
 using App.Core.Services;
 using App.Export;
-using App.Presentation.Services;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;

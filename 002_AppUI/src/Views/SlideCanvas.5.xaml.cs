@@ -101,8 +101,6 @@ namespace App.UI.Views
             _ => null
         };
 
-        private enum ArrangeDragMode { None, Move, Resize }
-
         /// <summary>
         /// Scales every selected element proportionally inside the group's starting bounds. Each
         /// element keeps its fractional offset and size relative to that box. For example, with

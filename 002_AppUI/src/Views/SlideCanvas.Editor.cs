@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using App.Annotation;
-using App.Core.Enums;
 using App.Core.Models;
 
 namespace App.UI.Views;

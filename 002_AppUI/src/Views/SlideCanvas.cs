@@ -4,7 +4,6 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using UserControl = System.Windows.Controls.UserControl;
 using App.Annotation;
-using App.Core.Enums;
 using App.Core.Models;
 using Clipboard = System.Windows.Clipboard;
 using Size = System.Windows.Size;

@@ -22,7 +22,7 @@ public partial class SlideFilmstrip : UserControl
     public SlideFilmstrip()
     {
         InitializeComponent();
-        SlidesListBox.Items.CollectionChanged += (_, e) => { SlideFilmstripDiagnosticLog.Log($"Items.CollectionChanged action={e.Action} newCount={SlidesListBox.Items.Count} at={DateTime.UtcNow:HH:mm:ss.fff}"); };
+        ((System.Collections.Specialized.INotifyCollectionChanged)SlidesListBox.Items).CollectionChanged += (_, e) => { SlideFilmstripDiagnosticLog.Log($"Items.CollectionChanged action={e.Action} newCount={SlidesListBox.Items.Count} at={DateTime.UtcNow:HH:mm:ss.fff}"); };
         DataContextChanged += (_, e) => { SlideFilmstripDiagnosticLog.Log($"DataContextChanged newType={e.NewValue?.GetType().Name ?? "null"} at={DateTime.UtcNow:HH:mm:ss.fff}"); };
         Loaded += (_, _) => { SlideFilmstripDiagnosticLog.Log($"Loaded itemsCount={SlidesListBox.Items.Count} visibility={Visibility} at={DateTime.UtcNow:HH:mm:ss.fff}"); };
 
