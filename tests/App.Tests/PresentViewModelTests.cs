@@ -76,4 +76,15 @@ public sealed class PresentViewModelTests
         Assert.Equal(3, viewModel.SlideCount);
         Assert.Same(original[1], viewModel.CurrentSlide);
     }
+
+    [Fact]
+    public void PreviousHidesTheFirstRevealInsteadOfLeavingTheSlide()
+    {
+        var viewModel = Present(Array.Empty<int>(), new[] { 1, 1 });
+        viewModel.GoToSlide(1);
+        viewModel.NextCommand.Execute(null);
+
+        viewModel.PreviousCommand.Execute(null);
+        Assert.Equal((1, 0, 1), (viewModel.CurrentSlideIndex, viewModel.RevealStep, _changes.Count));
+    }
 }

@@ -25,6 +25,9 @@ internal static class CenteredMessageBox
             dialog.ShowInTaskbar = true;
         }
 
+        dialog.WindowStartupLocation = dialog.Owner != null
+            ? WindowStartupLocation.CenterOwner
+            : WindowStartupLocation.CenterScreen;
         dialog.ShowDialog();
 
         // Stays None when the dialog closes without a button.

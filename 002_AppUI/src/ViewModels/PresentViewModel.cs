@@ -143,15 +143,14 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
             var current = CurrentSlide;
             if (current != null)
             {
-                var previousClick = RevealController.PreviousClickOrder(current, RevealStep);
-                if (previousClick != null)
-                {
-                    var oldStep = RevealStep;
-                    // Floored at 0 so a step below zero is never stored.
-                    RevealStep = System.Math.Max(previousClick.Value, 0);
-                    RevealStepChanged?.Invoke(this, new RevealStepEventArgs(oldStep, IsReveal: false));
-                    return;
-                }
+                // With no lower click order the slide goes back to step 0, hiding what is revealed,
+                // rather than leaving the slide.
+                var previousClick = RevealController.PreviousClickOrder(current, RevealStep) ?? 0;
+                var oldStep = RevealStep;
+                // Floored at 0 so a step below zero is never stored.
+                RevealStep = System.Math.Max(previousClick, 0);
+                RevealStepChanged?.Invoke(this, new RevealStepEventArgs(oldStep, IsReveal: false));
+                return;
             }
         }
 

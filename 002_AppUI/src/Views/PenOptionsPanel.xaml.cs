@@ -231,7 +231,7 @@ public partial class PenOptionsPanel : UserControl
         var accentBrush = (Brush)FindResource("AccentBrush");
         HighlightStyleButton(PenStyleButton, _style == ToolType.Pen, accentBrush);
         HighlightStyleButton(BrushStyleButton, _style == ToolType.Brush, accentBrush);
-        HighlightStyleButton(SmallTipStyleButton, _style == ToolType.Highlighter, accentBrush);
+        HighlightStyleButton(SmallTipStyleButton, _style == ToolType.SmallTip, accentBrush);
     }
 
     private static void HighlightStyleButton(System.Windows.Controls.Button button, bool isActive, Brush accent)
@@ -252,7 +252,7 @@ public partial class PenOptionsPanel : UserControl
 
     private void SmallTipStyleButton_Click(object sender, RoutedEventArgs e)
     {
-        SelectStyle(ToolType.Highlighter);
+        SelectStyle(ToolType.SmallTip);
     }
 
     private void SelectStyle(ToolType style)

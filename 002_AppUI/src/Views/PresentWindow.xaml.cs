@@ -739,9 +739,10 @@ public partial class PresentWindow : Window
         var canvas = new SlideCanvas
         {
             RestorePersistedZoom = true,
+            // The toolbox comes first, so loading the slide clears the shared select tool.
+            Toolbox = _annotationToolbox,
             Slide = slide,
             IsEditable = false,
-            Toolbox = _annotationToolbox,
             SessionPartId = _viewModel.ActivePart.Id,
             AllowElementArrange = _viewModel.CanModifyCurrentSlide,
         };
@@ -772,9 +773,9 @@ public partial class PresentWindow : Window
         var newCanvas = new SlideCanvas
         {
             RestorePersistedZoom = true,
+            Toolbox = _annotationToolbox,
             Slide = e.NewSlide,
             IsEditable = false,
-            Toolbox = _annotationToolbox,
             SessionPartId = _viewModel.ActivePart.Id,
             AllowElementArrange = _viewModel.CanModifyCurrentSlide,
         };
@@ -893,7 +894,8 @@ public partial class PresentWindow : Window
             "End This Part?",
             MessageBoxButton.YesNoCancel,
             MessageBoxImage.Question);
-        if (result == MessageBoxResult.Cancel) return;
+        // Closing the prompt with its title-bar X returns None, which counts as Cancel.
+        if (result is MessageBoxResult.Cancel or MessageBoxResult.None) return;
         // Only Yes stamps an end time on the part. No closes the window with the part still open,
         // so it can be resumed.
         if (result == MessageBoxResult.Yes) part.EndedUtc = DateTime.UtcNow;
