@@ -234,7 +234,7 @@ public partial class PenOptionsPanel : UserControl
         HighlightStyleButton(SmallTipStyleButton, _style == ToolType.SmallTip, accentBrush);
     }
 
-    private static void HighlightStyleButton(System.Windows.Controls.Button button, bool isActive, Brush accent)
+    internal static void HighlightStyleButton(System.Windows.Controls.Button button, bool isActive, Brush accent)
     {
         button.BorderBrush = isActive ? accent : Brushes.Transparent;
         button.BorderThickness = new Thickness(isActive ? 2 : 0);

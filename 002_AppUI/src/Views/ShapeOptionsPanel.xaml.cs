@@ -25,9 +25,7 @@ public partial class ShapeOptionsPanel : UserControl
         var accent = (Brush)FindResource("AccentBrush");
         foreach (var button in ShapeButtonsPanel.Children.OfType<Button>())
         {
-            var isActive = button.Tag is ShapeKind kind && kind == currentShape;
-            button.BorderBrush = isActive ? accent : Brushes.Transparent;
-            button.BorderThickness = new Thickness(isActive ? 2 : 0);
+            PenOptionsPanel.HighlightStyleButton(button, button.Tag is ShapeKind kind && kind == currentShape, accent);
         }
     }
 

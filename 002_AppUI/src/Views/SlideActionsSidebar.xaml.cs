@@ -40,8 +40,7 @@ public partial class SlideActionsSidebar : UserControl
 
     public void SetMoveContentActive(bool isActive)
     {
-        MoveContentButton.BorderBrush = isActive ? (Brush)FindResource("AccentBrush") : Brushes.Transparent;
-        MoveContentButton.BorderThickness = new Thickness(isActive ? 2 : 0);
+        PenOptionsPanel.HighlightStyleButton(MoveContentButton, isActive, (Brush)FindResource("AccentBrush"));
     }
 
     private void AddSlideButton_Click(object sender, RoutedEventArgs e) => AddSlideRequested?.Invoke(this, EventArgs.Empty);
