@@ -5,4 +5,4 @@ namespace App.Tests;
 /// under the shared app-data folder run one at a time, so none sees another's state.
 /// </summary>
 [CollectionDefinition("GlobalState", DisableParallelization = true)]
-public class GlobalStateCollection { }
+public sealed class GlobalStateCollection { }

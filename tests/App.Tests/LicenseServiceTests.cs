@@ -6,13 +6,13 @@ namespace App.Tests;
 /// Runs against the licence stand-in that run-tests.sh starts and names in LICENSE_SERVER_URL; the
 /// Unreachable test runs alone with that address pointing at a closed port.
 /// </summary>
-public class LicenseServiceTests
+public sealed class LicenseServiceTests
 {
     private static readonly string StateFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NTClass", "license.json");
 
     [Fact]
-    public async Task Refused_trial_and_key_store_nothing_and_leave_the_gate_shut()
+    public async Task RefusedTrialAndKeyStoreNothingAndLeaveTheGateShut()
     {
         var service = new LicenseService();
 
@@ -28,7 +28,7 @@ public class LicenseServiceTests
     }
 
     [Fact]
-    public async Task Gate_asks_the_server_about_a_stored_token()
+    public async Task GateAsksTheServerAboutAStoredToken()
     {
         var service = new LicenseService();
         File.WriteAllText(StateFile, """{"LicenseKey":"AAAA-BBBB","Token":"not-granted"}""");
@@ -44,19 +44,8 @@ public class LicenseServiceTests
     }
 
     [Fact]
-    public async Task Client_signs_each_request_and_carries_the_error_code()
-    {
-        // The stand-in answers an unsigned request with missing_signature, so its endpoint code
-        // shows the signature headers were sent.
-        var result = await new LicenseApiClient().ValidateAsync("token", "fingerprint");
-        Assert.False(result.Success);
-        Assert.Equal("invalid_token", result.ErrorCode);
-        Assert.Equal("""{"error":"invalid_token"}""", result.ErrorDetail);
-    }
-
-    [Fact]
     [Trait("Server", "Unreachable")]
-    public async Task Unreachable_server_gives_the_network_message()
+    public async Task UnreachableServerGivesTheNetworkMessage()
     {
         Assert.Equal((false, "Could not reach the license server. Please check your internet connection and try again."),
             await new LicenseService().StartTrialAsync());

@@ -5,7 +5,7 @@ using P = DocumentFormat.OpenXml.Presentation;
 
 namespace App.Tests;
 
-public class PptxRuleTests : IDisposable
+public sealed class PptxRuleTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
 
@@ -15,7 +15,7 @@ public class PptxRuleTests : IDisposable
         new PptxImporter().Import(PptxFile.Write(_dir, more, slides), Path.Combine(_dir, "media"));
 
     [Fact]
-    public void SchemeColour_IsReadThroughTheMastersColourMap()
+    public void SchemeColourIsReadThroughTheMastersColourMap()
     {
         // bg1 is mapped to dk1, whose theme value is 112233.
         var result = Import(null, _ => PptxFile.Slide(new A.SolidFill(
@@ -25,7 +25,7 @@ public class PptxRuleTests : IDisposable
     }
 
     [Fact]
-    public void GroupChild_IsPlacedThroughTheGroupTransform()
+    public void GroupChildIsPlacedThroughTheGroupTransform()
     {
         // The group maps its 1,000,000-wide child space from (500,000, 500,000) onto 2,000,000 EMU
         // at (1,000,000, 1,000,000): scale 2, child origin at slide (0, 0).
@@ -40,7 +40,7 @@ public class PptxRuleTests : IDisposable
     }
 
     [Fact]
-    public void EmbeddedFonts_EotIsUnwrapped_RawBlobAndUnknownIdAreLeftOut()
+    public void EmbeddedFontsEotIsUnwrappedRawBlobAndUnknownIdAreLeftOut()
     {
         var sfnt = new byte[] { 0, 1, 0, 0, 0, 4, 0x80, 0, 3, 0, 0x70 };
         // Fixed header up to 0x50 (version 1.0 at 0x08, magic 0x504C at 0x22), four empty name

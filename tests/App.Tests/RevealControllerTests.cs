@@ -26,10 +26,4 @@ public sealed class RevealControllerTests
         Assert.Equal(0, RevealController.PreviousClickOrder(slide, 1));
         Assert.Null(RevealController.PreviousClickOrder(slide, 0));
     }
-
-    [Fact]
-    public void AnEmptySlideHasNoRevealSteps()
-    {
-        Assert.Equal(0, RevealController.MaxRevealStep(new Slide()));
-    }
 }

@@ -10,7 +10,7 @@ namespace App.Tests;
 /// address is read once per process, so run-tests.sh picks one port (UPDATE_SERVER_URL) and each
 /// test starts the stand-in there with what it needs; the tests of this class run one at a time.
 /// </summary>
-public class UpdateServiceTests : IDisposable
+public sealed class UpdateServiceTests : IDisposable
 {
     private readonly UpdateService _service = new();
     private readonly string _downloadFolder;

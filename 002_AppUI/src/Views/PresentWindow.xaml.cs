@@ -757,7 +757,7 @@ public partial class PresentWindow : Window
         // the first canvas has its visuals.
         canvas.Loaded += (_, _) =>
         {
-            RevealController.ApplyState(slide, _viewModel.RevealStep, canvas.GetElementVisual);
+            RevealController.ApplyState(slide, _viewModel.RevealStep, canvas.GetElementVisual, triggerMediaPlayback: true);
             _annotationToolbox.Apply(canvas.AnnotationCanvas);
         };
     }
@@ -790,10 +790,10 @@ public partial class PresentWindow : Window
         incoming.Content = newCanvas;
         // Reveal state and tool settings are applied only after Loaded. GetElementVisual and
         // AnnotationCanvas need the canvas's visual tree to exist first. ApplyState sets every
-        // element at once, so the slide appears already at its initial step.
+        // element at once, so the slide appears already at its initial step, its shown media playing.
         newCanvas.Loaded += (_, _) =>
         {
-            RevealController.ApplyState(e.NewSlide, e.InitialRevealStep, newCanvas.GetElementVisual);
+            RevealController.ApplyState(e.NewSlide, e.InitialRevealStep, newCanvas.GetElementVisual, triggerMediaPlayback: true);
             _annotationToolbox.Apply(newCanvas.AnnotationCanvas);
         };
 
