@@ -62,4 +62,21 @@ public sealed class AssetLibraryServiceTests : IDisposable
         ZipFile.Open(empty, ZipArchiveMode.Create).Dispose();
         Assert.Throws<InvalidOperationException>(() => _library.ImportSubjectFromZip(empty));
     }
+
+    [Fact]
+    public void AnUnreadableManifestIsNotSavedOverByAnAdd()
+    {
+        var manifestPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NTClass", "Assets", "manifest.json");
+        var manifest = File.ReadAllText(manifestPath);
+        File.WriteAllText(manifestPath, "{ not json");
+        try
+        {
+            _library.AddSubject("History");
+            Assert.Equal("{ not json", File.ReadAllText(manifestPath));
+        }
+        finally
+        {
+            File.WriteAllText(manifestPath, manifest);
+        }
+    }
 }

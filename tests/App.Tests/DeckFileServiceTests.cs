@@ -14,6 +14,7 @@ public sealed class DeckFileServiceTests : IDisposable
     public void Dispose()
     {
         WorkingMediaLocator.CurrentMediaRoot = null;
+        WorkingFontLocator.EmbeddedFontPaths = new Dictionary<string, string>();
         Directory.Delete(_dir, true);
         var openFolder = Path.Combine(Path.GetTempPath(), "NTClass", "Open", _deckId.ToString("N"));
         if (Directory.Exists(openFolder)) Directory.Delete(openFolder, true);
@@ -100,5 +101,20 @@ public sealed class DeckFileServiceTests : IDisposable
         Assert.Equal(("Face", "ttf"), (font.Key, File.ReadAllText(font.Value)));
         Assert.False(File.Exists(Path.Combine(result.MediaFolder, "..", "evil.ttf")));
         Assert.True(File.Exists(Path.Combine(result.MediaFolder, "pic.png")));
+    }
+
+    [Fact]
+    public void ReopeningAfterSavingAnotherFontGivesTheNewFontAtTheSameIndex()
+    {
+        var (deck, path) = SaveSample();
+        foreach (var (name, text) in new[] { ("Face", "first"), ("Other", "second") })
+        {
+            var source = Path.Combine(_dir, name + ".ttf");
+            File.WriteAllText(source, text);
+            WorkingFontLocator.EmbeddedFontPaths = new Dictionary<string, string> { [name] = source };
+            DeckFileService.Save(deck, path);
+            var font = Assert.Single(DeckFileService.Load(path).EmbeddedFonts!);
+            Assert.Equal((name, text), (font.Key, File.ReadAllText(font.Value)));
+        }
     }
 }

@@ -12,6 +12,8 @@ public class AssetLibraryService : IAssetLibraryService
 {
     private readonly string _rootFolder;
     private readonly string _manifestPath;
+    // Set while the last Load could not read the manifest, so Save leaves that file as it is.
+    private bool _manifestUnreadable;
 
     public AssetLibraryService()
     {
@@ -24,6 +26,7 @@ public class AssetLibraryService : IAssetLibraryService
 
     public AssetManifest Load()
     {
+        _manifestUnreadable = false;
         // On first run, with no manifest yet, the default subjects are created and written. Their
         // folders are not created here.
         if (!File.Exists(_manifestPath))
@@ -45,22 +48,25 @@ public class AssetLibraryService : IAssetLibraryService
 
         try
         {
-            // An unreadable or corrupt manifest gives an empty manifest and is not rewritten here.
-            // The next mutating call that saves will overwrite the file with that empty state.
+            // An unreadable or corrupt manifest gives an empty manifest and is not rewritten, not
+            // here nor by a mutating call that saves before the file reads again.
             return JsonSerializer.Deserialize<AssetManifest>(File.ReadAllText(_manifestPath)) ?? new AssetManifest();
         }
         catch (Exception ex) when (ex is IOException or JsonException)
         {
+            _manifestUnreadable = true;
             return new AssetManifest();
         }
     }
 
     /// <summary>
     /// Write failures are swallowed, so callers carry on as if the save succeeded, and the folders
-    /// on disk can get ahead of the manifest.
+    /// on disk can get ahead of the manifest. Nothing is written over a manifest that the last Load
+    /// could not read.
     /// </summary>
     private void Save(AssetManifest manifest)
     {
+        if (_manifestUnreadable) return;
         try
         {
             var json = JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true });
@@ -359,9 +365,9 @@ public class AssetLibraryService : IAssetLibraryService
 
         try
         {
-            // When the name resolves to the current file, nothing is moved and the item is
-            // returned unchanged.
-            if (!string.Equals(destination, sourcePath, StringComparison.OrdinalIgnoreCase))
+            // When the name is exactly the current file's, nothing is moved and the item is
+            // returned unchanged; a change of letter case alone is still moved.
+            if (!string.Equals(destination, sourcePath, StringComparison.Ordinal))
             {
                 File.Move(sourcePath, destination);
             }

@@ -43,7 +43,7 @@ namespace App.Core.Services
             deck.ModifiedUtc = DateTime.UtcNow;
 
             var manifestJson = JsonSerializer.SerializeToUtf8Bytes(
-                new Manifest(FormatVersion, AppVersionString, deck.Id, deck.Title, deck.DefaultTransition, deck.CreatedUtc),
+                new Manifest(FormatVersion, AppVersionString, deck.Id, deck.Title, deck.DefaultTransition, deck.CreatedUtc, deck.ModifiedUtc),
                 JsonOptions);
 
             var slideDtos = deck.Slides.Select(ToSlideDto).ToList();
@@ -174,7 +174,7 @@ namespace App.Core.Services
                 Title = manifest?.Title ?? "Untitled Deck",
                 DefaultTransition = manifest?.DefaultTransition ?? TransitionType.Fade,
                 CreatedUtc = manifest?.CreatedUtc ?? DateTime.UtcNow,
-                ModifiedUtc = DateTime.UtcNow,
+                ModifiedUtc = manifest?.ModifiedUtc ?? DateTime.UtcNow,
                 Slides = slides,
                 Sessions = sessions,
             };
@@ -258,7 +258,8 @@ namespace App.Core.Services
 
         // Returns the final absolute path each embedded font was extracted to, keyed by font
         // name as declared in the archive's own fonts.json. An already existing file at the
-        // destination is reused rather than overwritten.
+        // destination is overwritten, as an earlier save may have held another font at the same
+        // index; only a file still locked by an earlier open is reused.
         private static IReadOnlyDictionary<string, string> ExtractFonts(ZipArchive zip, string mediaFolder)
         {
             var fontsMap = ReadJson<Dictionary<string, string>>(zip, "fonts.json");
@@ -286,12 +287,12 @@ namespace App.Core.Services
                 {
                     // The same deck must be able to be opened more than once without the second
                     // copy failing against the first's still-locked destination file.
-                    if (!File.Exists(destinationPath))
-                        entry.ExtractToFile(destinationPath);
+                    entry.ExtractToFile(destinationPath, overwrite: true);
                 }
                 catch (IOException) when (File.Exists(destinationPath))
                 {
-                    // Benign race with another thread/process already extracting the same entry.
+                    // Benign race with another thread/process already extracting the same entry, or
+                    // the file is still locked by an earlier open of this deck.
                 }
                 // The font is recorded whether it was just extracted or already present.
                 extracted[fontName] = destinationPath;
@@ -409,7 +410,8 @@ namespace App.Core.Services
             Guid DeckId,
             string Title,
             TransitionType DefaultTransition,
-            DateTime CreatedUtc);
+            DateTime CreatedUtc,
+            DateTime? ModifiedUtc = null);
 
         // Small summary for a library/manager listing - deliberately much smaller than Deck/Session:
         // no slides/elements/media, just enough to render a card and decide take-over-vs-resume.

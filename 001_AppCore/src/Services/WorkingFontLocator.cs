@@ -37,12 +37,11 @@ namespace App.Core.Services
             if (!EmbeddedFontPaths.TryGetValue(typefaceName, out var absPath) || !File.Exists(absPath))
                 return null;
 
-            var dir = Path.GetDirectoryName(absPath)!;
-            var folderUri = new Uri(dir + Path.DirectorySeparatorChar, UriKind.Absolute);
+            var fileUri = new Uri(absPath, UriKind.Absolute);
             
-            // Loads whichever family comes first from the file's whole folder, not necessarily the
-            // named file.
-            var family = Fonts.GetFontFamilies(folderUri).FirstOrDefault();
+            // Loads the first family of the named file alone, not of its whole folder, so fonts
+            // sharing a folder each resolve to their own file.
+            var family = Fonts.GetFontFamilies(fileUri).FirstOrDefault();
             if (family is null) return null;
 
             Cache[typefaceName] = family;
