@@ -38,8 +38,14 @@ public static class DeckThumbnailCache
     /// The caller should check <see cref="TryGetPath"/> for the result. The file
     /// write is awaited.
     /// </summary>
-    public static Task GenerateAsync(Guid deckId, Deck deck) =>
-        InFlight.GetOrAdd(deckId, id => GenerateCoreAsync(id, deck));
+    public static Task GenerateAsync(Guid deckId, Deck deck)
+    {
+        var task = InFlight.GetOrAdd(deckId, id => GenerateCoreAsync(id, deck));
+        // A run that finished before GetOrAdd stored it (a deck with no slides) removed nothing
+        // in its finally, so it is removed here, or it would answer every later call.
+        if (task.IsCompleted) InFlight.TryRemove(new KeyValuePair<Guid, Task>(deckId, task));
+        return task;
+    }
 
     private static async Task GenerateCoreAsync(Guid deckId, Deck deck)
     {

@@ -712,7 +712,9 @@ public partial class PresentToolbar : UserControl
     private void GripHandle_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // Clears the snap animation, which otherwise holds Canvas.Left and would override the
-        // values SetLeft writes during the drag.
+        // values SetLeft writes during the drag. The snapped value is kept as the base value
+        // first, since clearing reverts Canvas.Left to the previous drop position.
+        Canvas.SetLeft(this, Canvas.GetLeft(this));
         BeginAnimation(Canvas.LeftProperty, null);
         ClosePanels();
         _isDragging = true;
@@ -751,13 +753,15 @@ public partial class PresentToolbar : UserControl
 
     /// <summary>
     /// Capture can be lost without a button-up (for example on focus change). This still ends the
-    /// drag and snaps, so the toolbar is never left floating mid-screen.
+    /// drag and snaps, so the toolbar is never left floating mid-screen, and restarts the idle
+    /// timer, which a tick during the drag left stopped.
     /// </summary>
     private void GripHandle_LostMouseCapture(object sender, MouseEventArgs e)
     {
         if (!_isDragging) return;
         _isDragging = false;
         SnapToNearestEdge();
+        ResetIdleTimer();
     }
 
     private double ClampTop(double top)

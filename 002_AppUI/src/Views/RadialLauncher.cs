@@ -84,6 +84,10 @@ public class RadialLauncher : Border
         };
         _idleTimer.Tick += (_, _) =>
         {
+            // A drag in progress is interaction: the timer keeps running, so the dim waits for a
+            // tick after the drag.
+            if (_isDragging)
+                return;
             // Stopping inside Tick makes the timer fire once per idle episode. Only ResetIdle
             // re-arms it.
             _idleTimer.Stop();
@@ -140,14 +144,17 @@ public class RadialLauncher : Border
             }
             e.Handled = true;
         };
+        // Only the finger that started the drag moves or ends it; a second finger is ignored.
         PreviewTouchMove += (_, e) =>
         {
-            UpdateDrag(DragPipeline.Touch, e.GetTouchPoint(_overlayLayer).Position);
+            if (e.TouchDevice == _capturedTouchDevice)
+                UpdateDrag(DragPipeline.Touch, e.GetTouchPoint(_overlayLayer).Position);
             e.Handled = true;
         };
         PreviewTouchUp += (_, e) =>
         {
-            EndDrag(DragPipeline.Touch);
+            if (e.TouchDevice == _capturedTouchDevice)
+                EndDrag(DragPipeline.Touch);
             e.Handled = true;
         };
         LostTouchCapture += (_, _) => EndDragIfAbandoned(DragPipeline.Touch);

@@ -327,10 +327,9 @@ namespace App.UI.Views
             if (manipulatorCount < 2)
             {
                 e.Handled = true;
-                // Single-contact frames also raise the discard counter. A long single-finger
-                // stretch can therefore use up the 3-frame allowance before a count change
-                // happens.
-                _lastManipulationConsecutiveDiscards++;
+                // A single-contact frame ends any run of count-change discards, so the count
+                // change when a second finger lands still gets the full 3-frame allowance.
+                _lastManipulationConsecutiveDiscards = 0;
                 return;
             }
 

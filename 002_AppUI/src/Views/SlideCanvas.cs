@@ -70,7 +70,7 @@ public partial class SlideCanvas : UserControl
                     VerticalAlignment = VerticalAlignment.Top,
                     Width = SelectionHandleSizePx,
                     Height = SelectionHandleSizePx,
-                    StrokeThickness = FistEraseSizeScale,
+                    StrokeThickness = 1.5,
                     Fill = Brushes.White,
                 };
                 RootGrid.Children.Add(dot);

@@ -65,6 +65,9 @@ public partial class SlideFilmstrip : UserControl
     private const double MomentumStopVelocityPxPerSec = 15d;
     // Fraction of velocity retained per second.
     private const double MomentumFrictionPerSecond = 0.05;
+    // A finger held still sends no moves, so the estimate keeps the speed from before the pause;
+    // a release this long after the last move counts as stopped.
+    private const double VelocityStaleAfterSeconds = 0.1;
 
     private System.Windows.Point? _dragStart;
     private double _dragStartOffset;
@@ -187,6 +190,8 @@ public partial class SlideFilmstrip : UserControl
         _isSwipeDrag = false;
         // Captures are released before any selection so the ListBox receives later input normally.
         ReleaseAllCaptures();
+        if ((DateTime.UtcNow - _lastMoveTime).TotalSeconds > VelocityStaleAfterSeconds)
+            _velocityPxPerSec = 0;
         SlideFilmstripDiagnosticLog.Log($"EndDrag wasSwipe={wasSwipe} finalOffset={FilmstripScrollViewer.HorizontalOffset:F0} velocity={_velocityPxPerSec:F0}");
 
         // A swipe never selects a slide, even if it ends over one.
