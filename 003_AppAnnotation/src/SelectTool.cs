@@ -298,9 +298,10 @@ public class SelectTool : IAnnotationTool
 		var oppositePoint = GetHandlePoint(oldBounds, OppositeHandle(_activeHandle));
 
 		// Edge handles change one axis only: Top and Bottom leave X alone, Left and Right leave Y
-		// alone.
-		bool affectsX = _activeHandle is not (HandlePosition.Top or HandlePosition.Bottom);
-		bool affectsY = _activeHandle is not (HandlePosition.Left or HandlePosition.Right);
+		// alone. An axis of zero size (a straight line's height, say) has nothing to scale, so even
+		// a corner handle leaves it alone.
+		bool affectsX = _activeHandle is not (HandlePosition.Top or HandlePosition.Bottom) && oldBounds.Width > 0;
+		bool affectsY = _activeHandle is not (HandlePosition.Left or HandlePosition.Right) && oldBounds.Height > 0;
 
 		// Math.Abs means dragging past the anchor does not flip the strokes; the size keeps
 		// growing and the scale stays positive.
@@ -318,8 +319,8 @@ public class SelectTool : IAnnotationTool
 		if (affectsY && newHeight < MinSelectionSizePx)
 			return false;
 
-		// Dividing by an old size of zero would give infinity, but the minimum check above blocks
-		// that for every axis being resized.
+		// Dividing by an old size of zero would give infinity, but no axis of zero size is one
+		// being resized.
 		var scaleX = affectsX ? newWidth / oldBounds.Width : 1.0;
 		var scaleY = affectsY ? newHeight / oldBounds.Height : 1.0;
 
