@@ -131,6 +131,13 @@ internal class PptxTextExtractor
 
   private static string FlattenParagraph(Paragraph paragraph)
   {
-    return string.Concat(paragraph.Elements<Run>().Select(r => r.Text?.Text ?? string.Empty));
+    // A field (slide number, date) keeps its shown text like a run; a line break starts a new line.
+    return string.Concat(paragraph.ChildElements.Select(e => e switch
+    {
+      Run r => r.Text?.Text ?? string.Empty,
+      Field f => f.Text?.Text ?? string.Empty,
+      Break => Environment.NewLine,
+      _ => string.Empty
+    }));
   }
 }

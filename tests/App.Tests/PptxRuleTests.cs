@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using App.Import;
 using DocumentFormat.OpenXml.Packaging;
 using A = DocumentFormat.OpenXml.Drawing;
@@ -68,5 +70,38 @@ public sealed class PptxRuleTests : IDisposable
         Assert.Single(result.Deck.Slides);
         Assert.Equal("Chalk", Assert.Single(result.EmbeddedFonts).Key);
         Assert.Equal(sfnt, File.ReadAllBytes(result.EmbeddedFonts["Chalk"]));
+    }
+
+    [Fact]
+    public void LineBreakAndFieldTextStayInTheParagraphText()
+    {
+        var shape = new P.Shape(new P.ShapeProperties(PptxFile.Xfrm(0, 0, 1_000_000, 1_000_000)),
+            new P.TextBody(new A.BodyProperties(), new A.Paragraph(new A.Run(new A.Text("Slide")), new A.Break(),
+                new A.Field(new A.Text("3")) { Id = "{5C1A2B3D-0000-4000-8000-000000000001}", Type = "slidenum" })));
+
+        var element = Import(null, _ => PptxFile.Slide(new A.NoFill(), shape)).Deck.Slides[0].Elements.Single();
+
+        Assert.Equal("Slide" + Environment.NewLine + "3", element.Text);
+    }
+
+    [Fact]
+    public void CustomGeometryArcAndQuadraticCurveContinueFromTheirEndPoints()
+    {
+        // A 100 x 100 path: from (0, 50) a half circle of radius 50 over the top to (100, 50), then a
+        // quadratic curve with control point (50, 100) back to (0, 50).
+        var path = new A.Path(new A.MoveTo(new A.Point { X = "0", Y = "50" }),
+            new A.ArcTo { WidthRadius = "50", HeightRadius = "50", StartAngle = "10800000", SwingAngle = "10800000" },
+            new A.QuadraticBezierCurveTo(new A.Point { X = "50", Y = "100" }, new A.Point { X = "0", Y = "50" }),
+            new A.CloseShapePath()) { Width = 100, Height = 100 };
+        var shape = new P.Shape(new P.ShapeProperties(PptxFile.Xfrm(0, 0, 1_000_000, 1_000_000),
+            new A.CustomGeometry(new A.PathList(path)), new A.SolidFill(PptxFile.Rgb("00FF00"))));
+
+        var data = Import(null, _ => PptxFile.Slide(new A.NoFill(), shape)).Deck.Slides[0].Elements.Single().PathData!;
+
+        // The arc is drawn in two halves (over the top at (50, 0)); radii, rotation and the flags
+        // (small arc, clockwise) come before each end point.
+        Assert.Equal("MAAQZ", Regex.Replace(data, "[^MLCQAZ]", ""));
+        Assert.Equal(new[] { 0, 0.5, 0.5, 0.5, 0, 0, 1, 0.5, 0, 0.5, 0.5, 0, 0, 1, 1, 0.5, 0.5, 1, 0, 0.5 },
+            Regex.Matches(data, @"-?[\d.]+(E-?\d+)?").Select(m => Math.Round(double.Parse(m.Value, CultureInfo.InvariantCulture), 6)));
     }
 }

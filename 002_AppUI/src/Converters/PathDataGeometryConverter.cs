@@ -6,7 +6,7 @@ using System.Windows.Media;
 namespace App.UI.Converters;
 
 /// <summary>
-/// Imported custom shapes keep their outline as path text (M, L, C, Z) with coordinates from 0
+/// Imported custom shapes keep their outline as path text (M, L, C, Q, A, Z) with coordinates from 0
 /// to 1 across the shape's box; the bound values are (path text, box width px, box height px).
 /// The geometry is scaled, not the shape, so the stroke keeps its own thickness.
 /// </summary>
