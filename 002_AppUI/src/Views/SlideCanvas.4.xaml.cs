@@ -270,7 +270,11 @@ namespace App.UI.Views
             if (ZoomScale.ScaleX <= 1.0) return;
 
             // Running translate animations are removed first. An active animation overrides the
-            // local value, so the pan would read and write stale values otherwise.
+            // local value, so the pan would read and write stale values otherwise. The animated
+            // values are kept as the local values first, since removing an animation reverts to
+            // the value set before it, the pan from before an animated zoom.
+            ZoomTranslate.X = ZoomTranslate.X;
+            ZoomTranslate.Y = ZoomTranslate.Y;
             ZoomTranslate.BeginAnimation(TranslateTransform.XProperty, null);
             ZoomTranslate.BeginAnimation(TranslateTransform.YProperty, null);
 
