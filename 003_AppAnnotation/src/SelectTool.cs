@@ -298,8 +298,7 @@ public class SelectTool : IAnnotationTool
 		var oppositePoint = GetHandlePoint(oldBounds, OppositeHandle(_activeHandle));
 
 		// Edge handles change one axis only: Top and Bottom leave X alone, Left and Right leave Y
-		// alone. An axis of zero size (a straight line's height, say) has nothing to scale, so even
-		// a corner handle leaves it alone.
+		// alone. An axis of zero size has nothing to scale, so even a corner handle leaves it alone.
 		bool affectsX = _activeHandle is not (HandlePosition.Top or HandlePosition.Bottom) && oldBounds.Width > 0;
 		bool affectsY = _activeHandle is not (HandlePosition.Left or HandlePosition.Right) && oldBounds.Height > 0;
 
@@ -312,12 +311,21 @@ public class SelectTool : IAnnotationTool
 			? Math.Abs(position.Y - oppositePoint.Y)
 			: oldBounds.Height;
 
-		// The minimum only applies to axes being resized, so a zero-height selection (for example
-		// a straight horizontal line) can still be widened from the Left or Right handle.
+		// The minimum only applies to axes being resized. An axis already under it that stays under
+		// it (a straight line's thickness, say) keeps its size instead of refusing the drag, since on
+		// so thin a selection a corner handle wins over the edge handle that would lengthen the line.
 		if (affectsX && newWidth < MinSelectionSizePx)
-			return false;
+		{
+			if (oldBounds.Width >= MinSelectionSizePx)
+				return false;
+			affectsX = false;
+		}
 		if (affectsY && newHeight < MinSelectionSizePx)
-			return false;
+		{
+			if (oldBounds.Height >= MinSelectionSizePx)
+				return false;
+			affectsY = false;
+		}
 
 		// Dividing by an old size of zero would give infinity, but no axis of zero size is one
 		// being resized.
