@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace App.Core.Models
 {
     /// <summary>
-    /// ICN-069: a single freehand pen stroke drawn by the presenter.
+    /// A single freehand pen stroke drawn by the presenter.
     /// Points are normalized (0.0–1.0) so strokes scale to any screen resolution.
     /// </summary>
     public class AnnotationStroke
