@@ -16,7 +16,7 @@ namespace App.Core.Services
         /// Created on the first Resolve after the map changes, so reading or replacing the font
         /// map (every deck save and open does) never loads the WPF font types.
         /// </summary>
-        private static Dictionary<string, FontFamily>? Cache;
+        private static Dictionary<string, FontFamily>? _cache;
         private static bool _cacheStale;
 
         public static IReadOnlyDictionary<string, string> EmbeddedFontPaths
@@ -31,8 +31,8 @@ namespace App.Core.Services
         public static FontFamily? Resolve(string typefaceName)
         {
             if (typefaceName == null) return null;
-            if (Cache == null || _cacheStale) { Cache = new(); _cacheStale = false; }
-            if (Cache.TryGetValue(typefaceName, out var cached)) return cached;
+            if (_cache == null || _cacheStale) { _cache = new(); _cacheStale = false; }
+            if (_cache.TryGetValue(typefaceName, out var cached)) return cached;
 
             if (!EmbeddedFontPaths.TryGetValue(typefaceName, out var absPath) || !File.Exists(absPath))
                 return null;
@@ -44,7 +44,7 @@ namespace App.Core.Services
             var family = Fonts.GetFontFamilies(fileUri).FirstOrDefault();
             if (family is null) return null;
 
-            Cache[typefaceName] = family;
+            _cache[typefaceName] = family;
             return family;
         }
     }
