@@ -18,7 +18,7 @@ public class AssetLibraryService : IAssetLibraryService
     public AssetLibraryService()
     {
         _rootFolder = Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "NTClass", "Assets");
         Directory.CreateDirectory(_rootFolder);
         _manifestPath = Path.Combine(_rootFolder, "manifest.json");
@@ -208,7 +208,7 @@ public class AssetLibraryService : IAssetLibraryService
         var folder = TopicFolder(subject, topic);
         if (!Directory.Exists(folder))
         {
-            return System.Array.Empty<AssetItem>();
+            return Array.Empty<AssetItem>();
         }
 
         // Files with unsupported extensions are left out, and the rest are listed newest first by

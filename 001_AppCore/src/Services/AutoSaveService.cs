@@ -9,7 +9,7 @@ namespace App.Core.Services;
 public static class AutoSaveService
 {
     public static string RecoveryFilePath { get; } = Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "NTClass", "autosave.ntclass");
 
     private static readonly object _writeGate = new();
