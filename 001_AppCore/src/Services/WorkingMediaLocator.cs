@@ -18,10 +18,9 @@ namespace App.Core.Services
             // Only the file name is kept, so "media/sub/clip.mp3" resolves to CurrentMediaRoot
             // plus "clip.mp3"; any subfolders are dropped.
             var fileName = Path.GetFileName(relativeMediaPath);
-            var absPath = Path.Combine(CurrentMediaRoot, fileName);
 
             // File existence is not checked here.
-            return absPath;
+            return Path.Combine(CurrentMediaRoot, fileName);
         }
     }
 }
