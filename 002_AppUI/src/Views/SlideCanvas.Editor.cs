@@ -33,16 +33,16 @@ public partial class SlideCanvas
             AnnotationStroke? model = sid == null ? null : Slide.Annotations.FirstOrDefault(a => a.Id == sid);
             if (model != null)
             {
-                // Points are stored divided by MaxContentMoveMarginX and MaxContentMoveMarginY.
-                // For example, with margins of 2000 by 1000, the canvas point (500, 250) is stored
+                // Points are stored divided by SlideWidth and SlideHeight.
+                // For example, with a slide of 2000 by 1000, the canvas point (500, 250) is stored
                 // as (0.25, 0.25), and a width of 10 becomes a thickness of 0.01.
                 model.Points = strokeItem.StylusPoints.Select(p => new NormalizedPoint(
-                    p.X / MaxContentMoveMarginX,
-                    p.Y / MaxContentMoveMarginY,
+                    p.X / SlideWidth,
+                    p.Y / SlideHeight,
                     p.PressureFactor)).ToList();
-                // Thickness is divided by the Y margin only, so for a fixed width it follows
+                // Thickness is divided by the slide height only, so for a fixed width it follows
                 // height changes and not width changes.
-                model.Thickness = strokeItem.DrawingAttributes.Width / MaxContentMoveMarginY;
+                model.Thickness = strokeItem.DrawingAttributes.Width / SlideHeight;
             }
         }
     }

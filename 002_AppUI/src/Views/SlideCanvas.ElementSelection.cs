@@ -581,10 +581,10 @@ public partial class SlideCanvas : UserControl
         // Bounds are kept in the same scaled space the clamp limits use; the clamp in the
         // mouse-move handler relies on this scaling.
         _moveStartBoundsPx = new Rect(
-            bounds.X * MaxContentMoveMarginX,
-            bounds.Y * MaxContentMoveMarginY,
-            bounds.Width * MaxContentMoveMarginX,
-            bounds.Height * MaxContentMoveMarginY);
+            bounds.X * SlideWidth,
+            bounds.Y * SlideHeight,
+            bounds.Width * SlideWidth,
+            bounds.Height * SlideHeight);
         _moveThresholdCrossed = false;
         _moveFromMultiSet = false;
         _moveStartRootScreenOrigin = RootGrid.PointToScreen(new Point(0, 0));
@@ -676,10 +676,10 @@ public partial class SlideCanvas : UserControl
             }
             var rescaledBounds = ComputeBounds(_moveMembers);
             _moveStartBoundsPx = new Rect(
-                rescaledBounds.X * MaxContentMoveMarginX,
-                rescaledBounds.Y * MaxContentMoveMarginY,
-                rescaledBounds.Width * MaxContentMoveMarginX,
-                rescaledBounds.Height * MaxContentMoveMarginY);
+                rescaledBounds.X * SlideWidth,
+                rescaledBounds.Y * SlideHeight,
+                rescaledBounds.Width * SlideWidth,
+                rescaledBounds.Height * SlideHeight);
             return;
         }
 
@@ -721,8 +721,8 @@ public partial class SlideCanvas : UserControl
 
         // Clamping ran in scaled pixels, so divide back to model units before applying to each
         // member's start position.
-        var deltaX = dx / MaxContentMoveMarginX;
-        var deltaY = dy / MaxContentMoveMarginY;
+        var deltaX = dx / SlideWidth;
+        var deltaY = dy / SlideHeight;
 
         foreach (var member in _moveMembers)
         {

@@ -145,10 +145,10 @@ namespace App.UI.Views
         private void TopLeftThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
             if (_resizeMembers.Count == 0) return;
-            // Thumb deltas are divided by MaxContentMoveMarginX and MaxContentMoveMarginY and
+            // Thumb deltas are divided by SlideWidth and SlideHeight and
             // summed across the drag, so they share units with the element rects.
-            _resizeAccumDx += e.HorizontalChange / MaxContentMoveMarginX;
-            _resizeAccumDy += e.VerticalChange / MaxContentMoveMarginY;
+            _resizeAccumDx += e.HorizontalChange / SlideWidth;
+            _resizeAccumDy += e.VerticalChange / SlideHeight;
             // The top-left handle moves the left and top edges. The right and bottom edges stay
             // fixed.
             ApplyResize(_resizeAccumDx, _resizeAccumDy, 0, 0);
@@ -157,8 +157,8 @@ namespace App.UI.Views
         private void BottomRightThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
             if (_resizeMembers.Count == 0) return;
-            _resizeAccumDx += e.HorizontalChange / MaxContentMoveMarginX;
-            _resizeAccumDy += e.VerticalChange / MaxContentMoveMarginY;
+            _resizeAccumDx += e.HorizontalChange / SlideWidth;
+            _resizeAccumDy += e.VerticalChange / SlideHeight;
             // The bottom-right handle moves only the right and bottom edges, so the top-left
             // corner stays anchored.
             ApplyResize(0, 0, _resizeAccumDx, _resizeAccumDy);
@@ -167,8 +167,8 @@ namespace App.UI.Views
         private void TopRightThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
             if (_resizeMembers.Count == 0) return;
-            _resizeAccumDx += e.HorizontalChange / MaxContentMoveMarginX;
-            _resizeAccumDy += e.VerticalChange / MaxContentMoveMarginY;
+            _resizeAccumDx += e.HorizontalChange / SlideWidth;
+            _resizeAccumDy += e.VerticalChange / SlideHeight;
             // The top-right handle moves the top and right edges. The vertical delta is applied as
             // dTop, so dragging upward enlarges the box.
             ApplyResize(0, _resizeAccumDy, _resizeAccumDx, 0);
@@ -177,8 +177,8 @@ namespace App.UI.Views
         private void BottomLeftThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
             if (_resizeMembers.Count == 0) return;
-            _resizeAccumDx += e.HorizontalChange / MaxContentMoveMarginX;
-            _resizeAccumDy += e.VerticalChange / MaxContentMoveMarginY;
+            _resizeAccumDx += e.HorizontalChange / SlideWidth;
+            _resizeAccumDy += e.VerticalChange / SlideHeight;
             // The bottom-left handle moves the left and bottom edges, mirroring the top-right
             // handle.
             ApplyResize(_resizeAccumDx, 0, 0, _resizeAccumDy);

@@ -127,7 +127,7 @@ namespace App.UI.Views
             // 960 and 540 are the slide centers used as candidates; StepZoom uses the same point
             // as its pivot.
             yield return vertical ? 960 : 540;
-            yield return vertical ? MaxContentMoveMarginX : MaxContentMoveMarginY;
+            yield return vertical ? SlideWidth : SlideHeight;
 
             if (Slide == null) yield break;
 
@@ -652,7 +652,7 @@ namespace App.UI.Views
             // scale.
             if (ViewboxRoot.ActualWidth <= 0 || ViewboxRoot.ActualHeight <= 0) return 1.0;
             // Min of the two ratios matches a uniform fit: the tighter axis sets the scale.
-            return Math.Min(ViewboxRoot.ActualWidth / MaxContentMoveMarginX, ViewboxRoot.ActualHeight / MaxContentMoveMarginY);
+            return Math.Min(ViewboxRoot.ActualWidth / SlideWidth, ViewboxRoot.ActualHeight / SlideHeight);
         }
 
         private void Background_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

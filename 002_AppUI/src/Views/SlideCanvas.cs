@@ -119,13 +119,13 @@ public partial class SlideCanvas : UserControl
 
     /// <summary>
     /// Element X, Y, Width and Height are stored as fractions and are scaled to canvas pixels by
-    /// MaxContentMoveMarginX/Y. Every conversion back divides by the same factors.
+    /// SlideWidth/SlideHeight. Every conversion back divides by the same factors.
     /// </summary>
     private static Rect GetElementCanvasRect(SlideElement element) => new(
-        element.X * MaxContentMoveMarginX,
-        element.Y * MaxContentMoveMarginY,
-        element.Width * MaxContentMoveMarginX,
-        element.Height * MaxContentMoveMarginY);
+        element.X * SlideWidth,
+        element.Y * SlideHeight,
+        element.Width * SlideWidth,
+        element.Height * SlideHeight);
 
     /// <summary>
     /// Returns the axis-aligned box around the element after rotation about its centre. Rotation is
@@ -259,8 +259,8 @@ public partial class SlideCanvas : UserControl
                 60 - prev.Width, 1860);
             var newY = Math.Clamp(prev.Y + (pos.Y - _arrangeLastPos.Y),
                 60 - prev.Height, 1020);
-            element.X = newX / MaxContentMoveMarginX;
-            element.Y = newY / MaxContentMoveMarginY;
+            element.X = newX / SlideWidth;
+            element.Y = newY / SlideHeight;
             _arrangeLastPos = pos;
 
             // The delta is taken after clamping, so attached ink moves only as far as the element
@@ -307,10 +307,10 @@ public partial class SlideCanvas : UserControl
         // instead of getting a negative size.
         var newLeft = resizesX ? Math.Min(anchor.X, pos.X) : r0.Left;
         var newTop = resizesY ? Math.Min(anchor.Y, pos.Y) : r0.Top;
-        element.X = newLeft / MaxContentMoveMarginX;
-        element.Y = newTop / MaxContentMoveMarginY;
-        element.Width = newW / MaxContentMoveMarginX;
-        element.Height = newH / MaxContentMoveMarginY;
+        element.X = newLeft / SlideWidth;
+        element.Y = newTop / SlideHeight;
+        element.Width = newW / SlideWidth;
+        element.Height = newH / SlideHeight;
 
         var newRect = new Rect(newLeft, newTop, newW, newH);
         // Ink is scaled by the step from the previous rect to the new one, not from the start
@@ -502,8 +502,8 @@ public partial class SlideCanvas : UserControl
 
         foreach (var el in slide.Elements)
         {
-            el.X += dx / MaxContentMoveMarginX;
-            el.Y += dy / MaxContentMoveMarginY;
+            el.X += dx / SlideWidth;
+            el.Y += dy / SlideHeight;
         }
 
         var targetStrokes = _contentMoveTargetStrokes;
@@ -610,10 +610,10 @@ public partial class SlideCanvas : UserControl
 
     private static Rect GetElementBoundsForUnion(SlideElement element)
     {
-        var l = element.X * MaxContentMoveMarginX;
-        var t = element.Y * MaxContentMoveMarginY;
-        var w = element.Width * MaxContentMoveMarginX;
-        var h = element.Height * MaxContentMoveMarginY;
+        var l = element.X * SlideWidth;
+        var t = element.Y * SlideHeight;
+        var w = element.Width * SlideWidth;
+        var h = element.Height * SlideHeight;
         // A negative width or height is normalised so Rect accepts it. Example: X=100 and W=-40
         // give a rect from 60 with width 40.
         if (w < 0) { l += w; w = -w; }
@@ -625,7 +625,7 @@ public partial class SlideCanvas : UserControl
     {
         if (Slide == null) return;
 
-        var canvas = new Rect(0, 0, MaxContentMoveMarginX, MaxContentMoveMarginY);
+        var canvas = new Rect(0, 0, SlideWidth, SlideHeight);
         var union = ComputeContentUnionRect();
         // Nothing happens when there is no content or it already fits on the slide.
         if (union == null || canvas.Contains(union.Value))
@@ -640,7 +640,7 @@ public partial class SlideCanvas : UserControl
         // content that is smaller than the slide.
         var target = Rect.Union(canvas, union.Value);
         var (scale, offsetX, offsetY) = ContentFitMath.ComputeFitTransform(
-            target, MaxContentMoveMarginX, MaxContentMoveMarginY,
+            target, SlideWidth, SlideHeight,
             ResetFitMarginFraction);
 
         DiagnosticLogBuffer.Append("move_content_diagnostic.log",
@@ -677,8 +677,8 @@ public partial class SlideCanvas : UserControl
             // Position is scaled about the canvas origin and then offset, the same order as the
             // ink matrix below. Scale is applied before Translate, so elements and ink stay
             // aligned.
-            el.X = (el.X * MaxContentMoveMarginX * scale + offsetX) / MaxContentMoveMarginX;
-            el.Y = (el.Y * MaxContentMoveMarginY * scale + offsetY) / MaxContentMoveMarginY;
+            el.X = (el.X * SlideWidth * scale + offsetX) / SlideWidth;
+            el.Y = (el.Y * SlideHeight * scale + offsetY) / SlideHeight;
             if (hadScale)
             {
                 el.Width *= scale;

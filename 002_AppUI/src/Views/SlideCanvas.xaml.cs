@@ -290,8 +290,8 @@ namespace App.UI.Views
 
         #region 画布编辑：移动
 
-        private const double MaxContentMoveMarginX = 1920.0;
-        private const double MaxContentMoveMarginY = 1080.0;
+        private const double SlideWidth = 1920.0;
+        private const double SlideHeight = 1080.0;
         /// <summary>
         /// After a reset, content fits with a 5% margin on each side.
         /// </summary>
