@@ -640,7 +640,7 @@ public partial class SlideCanvas : UserControl
             var cur = e.GetPosition(RootGrid);
             var marqRect = new Rect(_marqueeStart, cur);
             // Below 6 px the marquee stays hidden so a tap does not flash a rectangle.
-            if (marqRect.Width >= 6 || marqRect.Height >= 6)
+            if (marqRect.Width >= MarqueeTapThresholdPx || marqRect.Height >= MarqueeTapThresholdPx)
             {
                 Canvas.SetLeft(EditorMarquee, marqRect.X);
                 Canvas.SetTop(EditorMarquee, marqRect.Y);
@@ -710,13 +710,13 @@ public partial class SlideCanvas : UserControl
         // 1760.
         dx = Math.Clamp(
             dx,
-            60 - _moveStartBoundsPx.Right,
+            MinEditorVisiblePx - _moveStartBoundsPx.Right,
             1860 - _moveStartBoundsPx.Left);
         // Same rule vertically: the bottom edge stays at or below 60 and the top edge at or above
         // 1020.
         dy = Math.Clamp(
             dy,
-            60 - _moveStartBoundsPx.Bottom,
+            MinEditorVisiblePx - _moveStartBoundsPx.Bottom,
             1020 - _moveStartBoundsPx.Top);
 
         // Clamping ran in scaled pixels, so divide back to model units before applying to each

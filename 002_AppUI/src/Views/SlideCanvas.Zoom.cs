@@ -101,7 +101,7 @@ namespace App.UI.Views
                     // found is kept. Candidates come first in the order of the outer loop, then
                     // own lines. Example: own lines 100, 150, 200 and candidate 205 give deltas
                     // 105, 55 and 5, so only the 5 qualifies and the result is (5, 205).
-                    if (Math.Abs(delta) <= 8 && Math.Abs(delta) < best)
+                    if (Math.Abs(delta) <= SnapThresholdPx && Math.Abs(delta) < best)
                     {
                         best = Math.Abs(delta);
                         bestDelta = delta;
@@ -181,7 +181,7 @@ namespace App.UI.Views
                 var rect = new WpfRect(_marqueeStart, e.GetPosition(RootGrid));
                 // A drag under 6px in both directions counts as a click. It selects the element
                 // recorded at mouse-down, which can be null and so clear the selection.
-                if (rect.Width < 6 && rect.Height < 6)
+                if (rect.Width < MarqueeTapThresholdPx && rect.Height < MarqueeTapThresholdPx)
                 {
                     ClearMultiSelect();
                     SelectedElement = _marqueeTapTarget;
@@ -339,7 +339,7 @@ namespace App.UI.Views
 
             // A manipulator-count change mid-pinch yields a bogus delta; up to
             // 3 consecutive such frames are discarded.
-            if (_lastManipulationConsecutiveDiscards < 3 && lastCount is int previousCount && previousCount != manipulatorCount)
+            if (_lastManipulationConsecutiveDiscards < ManipulationSustainedFlickerThreshold && lastCount is int previousCount && previousCount != manipulatorCount)
             {
                 e.Handled = true;
                 _lastManipulationConsecutiveDiscards++;
@@ -452,8 +452,8 @@ namespace App.UI.Views
             {
                 var primaryDisplacement = (_stylusPinchPrimaryPos - _stylusPinchPrimaryStartPos).Length;
                 var secondaryDisplacement = (_stylusPinchSecondaryPos - _stylusPinchSecondaryStartPos).Length;
-                if (primaryDisplacement < 20
-                    || secondaryDisplacement < 20)
+                if (primaryDisplacement < StylusPinchMinOwnMovementPx
+                    || secondaryDisplacement < StylusPinchMinOwnMovementPx)
                 {
                     _stylusPinchArmCandidateFrames = 0;
                     _stylusPinchLastDistance = currentDistance;
@@ -484,7 +484,7 @@ namespace App.UI.Views
                 // The 3 frames must be in a row; any frame that fails a check above resets the
                 // count to 0.
                 _stylusPinchArmCandidateFrames++;
-                if (_stylusPinchArmCandidateFrames < 3)
+                if (_stylusPinchArmCandidateFrames < StylusPinchArmConsecutiveFramesNeeded)
                 {
                     _stylusPinchLastDistance = currentDistance;
                     _stylusPinchLastMidpoint = currentMidpoint;
@@ -547,7 +547,7 @@ namespace App.UI.Views
             var currentScale = ZoomScale.ScaleX;
             // Zoom is held between 1.0 and 5.0; zooming out below 1.0 goes to the identity reset
             // below.
-            var newScale = Math.Clamp(currentScale * factor, 1.0, 5.0);
+            var newScale = Math.Clamp(currentScale * factor, MinZoom, MaxZoom);
 
             // At identity the zoom is reset directly, without animation.
             if (newScale <= 1.0)

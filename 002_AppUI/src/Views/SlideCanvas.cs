@@ -256,9 +256,9 @@ public partial class SlideCanvas : UserControl
             // to 1860, so at either edge 60px of a 1920-wide area stays inside. Y does the same
             // with 1020 for a 1080-high area.
             var newX = Math.Clamp(prev.X + (pos.X - _arrangeLastPos.X),
-                60 - prev.Width, 1860);
+                MinArrangeVisiblePx - prev.Width, 1860);
             var newY = Math.Clamp(prev.Y + (pos.Y - _arrangeLastPos.Y),
-                60 - prev.Height, 1020);
+                MinArrangeVisiblePx - prev.Height, 1020);
             element.X = newX / SlideWidth;
             element.Y = newY / SlideHeight;
             _arrangeLastPos = pos;
@@ -301,7 +301,7 @@ public partial class SlideCanvas : UserControl
         var newH = resizesY ? Math.Abs(pos.Y - anchor.Y) : r0.Height;
         // Below 20px the update is dropped rather than clamped, so the element keeps its last
         // valid size until the pointer moves back out.
-        if ((resizesX && newW < 20) || (resizesY && newH < 20)) return;
+        if ((resizesX && newW < MinArrangeSizePx) || (resizesY && newH < MinArrangeSizePx)) return;
 
         // Min and Abs let the pointer cross past the anchor. The rect then flips to the other side
         // instead of getting a negative size.
