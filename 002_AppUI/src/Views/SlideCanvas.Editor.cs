@@ -17,7 +17,7 @@ namespace App.UI.Views;
 
 public partial class SlideCanvas
 {
-    private void SyncStrokesToModel(System.Collections.Generic.IReadOnlyList<System.Windows.Ink.Stroke> strokes)
+    private void SyncStrokesToModel(IReadOnlyList<Stroke> strokes)
     {
         // Tags are resynced before the ids are read, so strokes that lack an id are looked up by
         // their current tag and not a stale one.
@@ -27,10 +27,10 @@ public partial class SlideCanvas
             return;
         }
 
-        foreach (System.Windows.Ink.Stroke? strokeItem in strokes)
+        foreach (Stroke? strokeItem in strokes)
         {
-            Guid? sid = AnnotationStrokeConverter.GetStrokeId(strokeItem);
-            AnnotationStroke? model = sid == null ? null : Slide.Annotations.FirstOrDefault(a => a.Id == sid);
+            Guid? strokeId = AnnotationStrokeConverter.GetStrokeId(strokeItem);
+            AnnotationStroke? model = strokeId == null ? null : Slide.Annotations.FirstOrDefault(a => a.Id == strokeId);
             if (model != null)
             {
                 // Points are stored divided by SlideWidth and SlideHeight.
@@ -67,7 +67,7 @@ public partial class SlideCanvas
         ApplyUndoEntry(_toolbox.UndoManager.Redo(Slide.Id));
     }
 
-    private void ApplyUndoEntry(App.Annotation.UndoEntry? entry)
+    private void ApplyUndoEntry(UndoEntry? entry)
     {
         if (entry == null || Slide == null)
         {
@@ -76,19 +76,19 @@ public partial class SlideCanvas
 
         switch (entry.Kind)
         {
-            case App.Annotation.UndoKind.Add:
+            case UndoKind.Add:
                 foreach (AnnotationStroke model in entry.Strokes)
                 {
                     RestoreStrokeAtOriginalPosition(model);
                 }
 
                 break;
-            case App.Annotation.UndoKind.Erase:
+            case UndoKind.Erase:
                 RemoveModels(entry.Strokes);
                 break;
             // Applying a partial erase removes the whole strokes and inserts the fragments in their
             // place. UndoPartialErase below does the reverse. A null fragment list counts as empty.
-            case App.Annotation.UndoKind.PartialErase:
+            case UndoKind.PartialErase:
                 RemoveModels(entry.Strokes);
                 foreach (AnnotationStroke fragment in entry.Fragments ?? Array.Empty<AnnotationStroke>())
                 {
@@ -96,7 +96,7 @@ public partial class SlideCanvas
                 }
 
                 break;
-            case App.Annotation.UndoKind.UndoPartialErase:
+            case UndoKind.UndoPartialErase:
                 RemoveModels(entry.Fragments ?? Array.Empty<AnnotationStroke>());
                 foreach (AnnotationStroke model in entry.Strokes)
                 {
@@ -104,18 +104,18 @@ public partial class SlideCanvas
                 }
 
                 break;
-            case App.Annotation.UndoKind.SlideTransform:
+            case UndoKind.SlideTransform:
                 ApplySlideTransform(entry.Scale, entry.OffsetX, entry.OffsetY);
                 break;
             // Elements go back to their snapshot first, and then the strokes listed for clearing
             // are removed.
-            case App.Annotation.UndoKind.RestoreOriginal:
+            case UndoKind.RestoreOriginal:
                 ApplyOriginalSnapshotToElements();
                 RemoveModels(GetStrokesToClearOnRestore());
                 break;
             // Only geometry and text metrics are copied back. An element that is no longer on the
             // slide is skipped without any error.
-            case App.Annotation.UndoKind.UndoRestoreOriginal:
+            case UndoKind.UndoRestoreOriginal:
                 foreach (ElementGeometrySnapshot geometry in entry.ElementGeometry ?? Array.Empty<ElementGeometrySnapshot>())
                 {
                     SlideElement? target = Slide.Elements.FirstOrDefault(e => e.Id == geometry.ElementId);
@@ -137,7 +137,7 @@ public partial class SlideCanvas
                 }
 
                 break;
-            case App.Annotation.UndoKind.InsertElement:
+            case UndoKind.InsertElement:
                 foreach (SlideElement element in entry.Elements ?? Array.Empty<SlideElement>())
                 {
                     // The id check keeps a repeated add from inserting the same element twice.
@@ -148,7 +148,7 @@ public partial class SlideCanvas
                 }
 
                 break;
-            case App.Annotation.UndoKind.RemoveElement:
+            case UndoKind.RemoveElement:
                 foreach (SlideElement element in entry.Elements ?? Array.Empty<SlideElement>())
                 {
                     SlideElement? target = Slide.Elements.FirstOrDefault(e => e.Id == element.Id);
@@ -399,8 +399,7 @@ public partial class SlideCanvas
 
     private void ApplyPenStyleSynthesis(Stroke stroke)
     {
-        IAnnotationTool? active = _toolbox?.ActiveTool;
-        switch (active)
+        switch (_toolbox?.ActiveTool)
         {
             case PenTool:
                 ApplyPenSynthesis(stroke);

@@ -30,7 +30,7 @@ namespace App.UI.Views
         {
             // Snapping is skipped while Alt is held or no slide is loaded, and both guide lines
             // are hidden so none stays on screen from an earlier frame.
-            if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt)
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)
                 || Slide == null)
             {
                 HideSnapGuides();
@@ -62,22 +62,22 @@ namespace App.UI.Views
             {
                 dxPx += snapDx;
                 GuideVLine.X1 = GuideVLine.X2 = gx;
-                GuideVLine.Visibility = System.Windows.Visibility.Visible;
+                GuideVLine.Visibility = Visibility.Visible;
             }
             else
             {
-                GuideVLine.Visibility = System.Windows.Visibility.Collapsed;
+                GuideVLine.Visibility = Visibility.Collapsed;
             }
 
             if (snapYGuide is double gy)
             {
                 dyPx += snapDy;
                 GuideHLine.Y1 = GuideHLine.Y2 = gy;
-                GuideHLine.Visibility = System.Windows.Visibility.Visible;
+                GuideHLine.Visibility = Visibility.Visible;
             }
             else
             {
-                GuideHLine.Visibility = System.Windows.Visibility.Collapsed;
+                GuideHLine.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -154,8 +154,8 @@ namespace App.UI.Views
 
         private void HideSnapGuides()
         {
-            GuideVLine.Visibility = System.Windows.Visibility.Collapsed;
-            GuideHLine.Visibility = System.Windows.Visibility.Collapsed;
+            GuideVLine.Visibility = Visibility.Collapsed;
+            GuideHLine.Visibility = Visibility.Collapsed;
         }
 
         private void RootGrid_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -173,7 +173,7 @@ namespace App.UI.Views
             {
                 _isMarqueeSelecting = false;
                 RootGrid.ReleaseMouseCapture();
-                EditorMarquee.Visibility = System.Windows.Visibility.Collapsed;
+                EditorMarquee.Visibility = Visibility.Collapsed;
                 EndInlineEdit();
 
                 // Rect built from two corners is normalized by WPF, so dragging up or left still
@@ -349,13 +349,13 @@ namespace App.UI.Views
             _lastManipulationConsecutiveDiscards = 0;
 
             if (manipulatorCount >= 2 && !_isInkSuppressedForPinch
-                && AnnotationInkCanvas.EditingMode == System.Windows.Controls.InkCanvasEditingMode.Ink)
+                && AnnotationInkCanvas.EditingMode == InkCanvasEditingMode.Ink)
             {
                 // Ink mode is switched off during a pinch so the fingers don't draw strokes. The
                 // flag makes sure ManipulationCompleted restores the toolbox settings exactly
                 // once.
                 _isInkSuppressedForPinch = true;
-                AnnotationInkCanvas.EditingMode = System.Windows.Controls.InkCanvasEditingMode.None;
+                AnnotationInkCanvas.EditingMode = InkCanvasEditingMode.None;
             }
 
             // A pinch cancels any pointer interaction still in flight.
@@ -701,14 +701,14 @@ namespace App.UI.Views
         // Shows the inline text box, focused with its text selected.
         private void BeginInlineEdit()
         {
-            InlineEditBox.Visibility = System.Windows.Visibility.Visible;
+            InlineEditBox.Visibility = Visibility.Visible;
             InlineEditBox.Focus();
             InlineEditBox.SelectAll();
         }
 
         private void EndInlineEdit()
         {
-            InlineEditBox.Visibility = System.Windows.Visibility.Collapsed;
+            InlineEditBox.Visibility = Visibility.Collapsed;
         }
 
         private void InlineEditBox_LostFocus(object sender, RoutedEventArgs e)

@@ -137,15 +137,15 @@ namespace App.UI.Views
         private List<SlideElement> _resizeMembers = new();
         private readonly Dictionary<Guid, Rect> _resizeStartRects = new();
         private double _stylusPinchStartDistance = -1;
-        private System.Nullable<System.Windows.Point> _moveStartMouse;
+        private Point? _moveStartMouse;
 
         private bool _isMoving;
 
-        private System.Windows.FrameworkElement _moveTarget;
+        private FrameworkElement _moveTarget;
 
         private bool _moveThresholdCrossed;
 
-        private System.Windows.Point _moveStartRootScreenOrigin;
+        private Point _moveStartRootScreenOrigin;
 
         private double _moveStartViewboxScale;
 
@@ -269,7 +269,7 @@ namespace App.UI.Views
         private Rect _arrangeStartRect;
         private Rect _arrangePrevRect;
         private SlideElement? _arrangeSelectedOnThisDown;
-        private List<System.Windows.Ink.Stroke> _arrangeAttachedStrokes = new();
+        private List<Stroke> _arrangeAttachedStrokes = new();
         private enum ArrangeDragMode { None, Move, Resize }
         private const double ArrangeHandleHitRadiusPx = 22;
         private const double MinArrangeSizePx = 20;
@@ -280,7 +280,7 @@ namespace App.UI.Views
         private bool _contentMoveDragging;
         private Point _contentMoveLastPos;
         private bool _contentMoveChangedAnything;
-        private App.Core.Models.Slide? _contentMoveTargetSlide;
+        private Slide? _contentMoveTargetSlide;
         private StrokeCollection? _contentMoveTargetStrokes;
         private double _contentMoveTotalDx;
         private double _contentMoveTotalDy;
@@ -301,7 +301,7 @@ namespace App.UI.Views
         private DateTime _lastFistActivityUtc = DateTime.MinValue;
         private double _fistEraseDiameter = 130;
 
-        private System.Windows.Rect _moveStartBoundsPx;
+        private Rect _moveStartBoundsPx;
         private const double MinEditorVisiblePx = 60;
         private const double SnapThresholdPx = 8;
         private readonly HashSet<TouchDevice> _fistTouches = new();
