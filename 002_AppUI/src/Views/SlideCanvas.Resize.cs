@@ -121,21 +121,21 @@ namespace App.UI.Views
             // the last size that was applied.
             if (sw < 0.01 || sh < 0.01) return;
 
-            foreach (var e in _resizeMembers)
+            foreach (var member in _resizeMembers)
             {
                 // Every member needs a start rect recorded under its Id before the drag, or this
                 // lookup throws.
-                var s = _resizeStartRects[e.Id];
+                var start = _resizeStartRects[member.Id];
                 // A zero-sized start box has no proportions to keep. Members are pinned to the box
                 // origin and take its full extent.
-                double fx = _resizeStartBounds.Width > 0 ? (s.X - _resizeStartBounds.Left) / _resizeStartBounds.Width : 0;
-                double fy = _resizeStartBounds.Height > 0 ? (s.Y - _resizeStartBounds.Top) / _resizeStartBounds.Height : 0;
-                double fw = _resizeStartBounds.Width > 0 ? s.Width / _resizeStartBounds.Width : 1;
-                double fh = _resizeStartBounds.Height > 0 ? s.Height / _resizeStartBounds.Height : 1;
-                e.X = sx + fx * sw;
-                e.Y = sy + fy * sh;
-                e.Width = fw * sw;
-                e.Height = fh * sh;
+                double fx = _resizeStartBounds.Width > 0 ? (start.X - _resizeStartBounds.Left) / _resizeStartBounds.Width : 0;
+                double fy = _resizeStartBounds.Height > 0 ? (start.Y - _resizeStartBounds.Top) / _resizeStartBounds.Height : 0;
+                double fw = _resizeStartBounds.Width > 0 ? start.Width / _resizeStartBounds.Width : 1;
+                double fh = _resizeStartBounds.Height > 0 ? start.Height / _resizeStartBounds.Height : 1;
+                member.X = sx + fx * sw;
+                member.Y = sy + fy * sh;
+                member.Width = fw * sw;
+                member.Height = fh * sh;
             }
             // The overlay is refreshed from the new element rects so the handles follow the
             // resize.
