@@ -358,8 +358,8 @@ public partial class SlideCanvas : UserControl
         {
             return false;
         }
-        var tp = e.GetTouchPoint(null);
-        if (!IsFistContact(tp))
+        var touchPoint = e.GetTouchPoint(null);
+        if (!IsFistContact(touchPoint))
         {
             return false;
         }
@@ -381,7 +381,7 @@ public partial class SlideCanvas : UserControl
             AnnotationInkCanvas.CaptureTouch(e.TouchDevice);
         }
 
-        _fistEraseDiameter = ComputeFistEraseDiameter(tp.Bounds);
+        _fistEraseDiameter = ComputeFistEraseDiameter(touchPoint.Bounds);
         ShowEraserCursorAt(posInCanvas, _fistEraseDiameter);
         PerformFistErase(posInCanvas);
         return true;

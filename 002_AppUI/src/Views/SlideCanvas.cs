@@ -419,9 +419,9 @@ public partial class SlideCanvas : UserControl
 
     private SlideElement? FindElementOwningStroke(Stroke stroke)
     {
-        var sb = stroke.GetBounds();
+        var strokeBounds = stroke.GetBounds();
         return ArrangeableElements()
-            .Where(el => GetElementCanvasRect(el).IntersectsWith(sb))
+            .Where(el => GetElementCanvasRect(el).IntersectsWith(strokeBounds))
             .OrderByDescending(el => el.ZIndex)
             .FirstOrDefault();
     }
