@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using WpfDim     = System.Windows.Media.Animation.DoubleAnimation;
+using System.Windows.Media.Animation;
 
 // Floating wheel toggle for the Tools panel.
 //
@@ -92,7 +92,7 @@ public class RadialLauncher : Border
             // re-arms it.
             _idleTimer.Stop();
             BeginAnimation(OpacityProperty,
-                new WpfDim(IdleOpacity, DimDuration));
+                new DoubleAnimation(IdleOpacity, DimDuration));
         };
 
         PreviewMouseLeftButtonDown += (_, e) =>
@@ -189,7 +189,7 @@ public class RadialLauncher : Border
     {
         // Any input = back to full strength + reset the idle timer.
         BeginAnimation(OpacityProperty,
-            new WpfDim(1.0, DimDuration));
+            new DoubleAnimation(1.0, DimDuration));
 
         // Stop then Start restarts the full 5 s interval, rather than continuing the remaining
         // time.
@@ -389,22 +389,22 @@ public class RadialLauncher : Border
         double a0,
         double a1)
     {
-        Point P(Point d, double r, double e) =>
-            new(d.X + r * Math.Cos(e), d.Y + r * Math.Sin(e));
+        Point PolarPoint(Point center, double radius, double angle) =>
+            new(center.X + radius * Math.Cos(angle), center.Y + radius * Math.Sin(angle));
 
-        var g = new StreamGeometry();
-        using (var ctx = g.Open())
+        var geometry = new StreamGeometry();
+        using (var ctx = geometry.Open())
         {
-            ctx.BeginFigure(P(c, r1, a0), isFilled: true, isClosed: true);
+            ctx.BeginFigure(PolarPoint(c, r1, a0), isFilled: true, isClosed: true);
             // The outer arc runs clockwise from a0 to a1 and the inner arc runs back
             // counter-clockwise, closing one ring segment. isLargeArc is false, which holds
             // because each wedge spans less than π.
-            ctx.ArcTo(P(c, r1, a1), new Size(r1, r1), 0, false, SweepDirection.Clockwise, true, false);
-            ctx.LineTo(P(c, r0, a1), true, false);
-            ctx.ArcTo(P(c, r0, a0), new Size(r0, r0), 0, false, SweepDirection.Counterclockwise, true, false);
+            ctx.ArcTo(PolarPoint(c, r1, a1), new Size(r1, r1), 0, false, SweepDirection.Clockwise, true, false);
+            ctx.LineTo(PolarPoint(c, r0, a1), true, false);
+            ctx.ArcTo(PolarPoint(c, r0, a0), new Size(r0, r0), 0, false, SweepDirection.Counterclockwise, true, false);
         }
         // Frozen geometry is read-only and can be shared cheaply by the renderer.
-        g.Freeze();
-        return g;
+        geometry.Freeze();
+        return geometry;
     }
 }
