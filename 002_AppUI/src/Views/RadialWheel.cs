@@ -548,11 +548,11 @@ public partial class RadialWheel : Canvas
         var size = Math.Max(56, (_innerRadius - 5) * 2);
         // This flag is true for both the colours and the move ring; both show the back arrow and
         // return to tools.
-        var isColorsRing = ring is not RingKind.Tools;
+        var returnsToTools = ring is not RingKind.Tools;
         var iconSize = Scaled(20, 14);
         var arrow = new Image
         {
-            Source = (ImageSource)FindResource(isColorsRing ? "UiIcon.ChevronLeftOnGround" : "UiIcon.CloseOnGround"),
+            Source = (ImageSource)FindResource(returnsToTools ? "UiIcon.ChevronLeftOnGround" : "UiIcon.CloseOnGround"),
             Width = iconSize,
             Height = iconSize,
             Stretch = Stretch.Uniform,
@@ -560,7 +560,7 @@ public partial class RadialWheel : Canvas
         };
         var hint = new TextBlock
         {
-            Text = isColorsRing ? "TOOLS" : "CLOSE",
+            Text = returnsToTools ? "TOOLS" : "CLOSE",
             FontSize = Scaled(9, 7),
             FontWeight = FontWeights.Bold,
             Opacity = 0.7,
@@ -581,7 +581,7 @@ public partial class RadialWheel : Canvas
         hub.SetResourceReference(Border.BackgroundProperty, "InkBrush");
         Action tap = () =>
         {
-            if (isColorsRing)
+            if (returnsToTools)
             {
                 _showingColorsRing = false;
                 _showingMoveRing = false;
@@ -590,10 +590,10 @@ public partial class RadialWheel : Canvas
             }
             else CloseWheel();
         };
-        AttachTap(hub, isColorsRing ? "HUB-TOOLS" : "HUB-CLOSE", tap);
+        AttachTap(hub, returnsToTools ? "HUB-TOOLS" : "HUB-CLOSE", tap);
         SetLeft(hub, c.X - size / 2);
         SetTop(hub, c.Y - size / 2);
-        _automationTargets.Add((isColorsRing ? "TOOLS" : "CLOSE", hub, tap));
+        _automationTargets.Add((returnsToTools ? "TOOLS" : "CLOSE", hub, tap));
         return hub;
     }
 
