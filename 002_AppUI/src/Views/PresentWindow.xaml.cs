@@ -59,8 +59,7 @@ public partial class PresentWindow : Window
         Topmost = true;
         SizeChanged += (_, e) =>
         {
-            string window = "zoom_diagnostic.log";
-            DiagnosticLogBuffer.Append(window,
+            DiagnosticLogBuffer.Append("zoom_diagnostic.log",
                 $"PresentWindow SizeChanged from=({e.PreviousSize.Width:F0}x{e.PreviousSize.Height:F0}) " +
                 $"to=({e.NewSize.Width:F0}x{e.NewSize.Height:F0})");
         };
@@ -209,7 +208,7 @@ public partial class PresentWindow : Window
         Panel.SetZIndex(_radialWheel, 120);
         // A stored scale is clamped to 0.56–1.4, so a bad settings value can't give an unusable
         // wheel.
-        _radialWheel.SizeScale = Math.Clamp(settings.RadialWheelScale, 0.56, 1.4);
+        _radialWheel.SizeScale = Math.Clamp(settings.RadialWheelScale, RadialWheel.MinScale, RadialWheel.MaxScale);
         _radialWheel.SizeScaleChanged += (_, scale) =>
         {
             settings.RadialWheelScale = scale;
@@ -381,7 +380,7 @@ public partial class PresentWindow : Window
     /// <summary>Closes an open wheel when a tap lands outside both it and its launcher
     /// button. Taps landing on other overlay UI (toolbar, sidebars, panels) leave the
     /// wheel open.</summary>
-    private void Window_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         if (!_radialWheel.IsOpen) return;
         if (e.OriginalSource is DependencyObject d &&
@@ -601,7 +600,7 @@ public partial class PresentWindow : Window
             wakeShield.Visibility = Visibility.Visible;
         }
 
-        void Tick(bool fromTap = false)
+        void ResetIdleTimer(bool fromTap = false)
         {
             Reveal(fromTap);
             // Any interaction restarts the full 10 s idle countdown.
@@ -625,20 +624,20 @@ public partial class PresentWindow : Window
             {
                 // Hovering only resets the idle timer while the sidebars are visible. Hovering
                 // over the hidden strip does not bring them back.
-                if (!hidden) Tick();
+                if (!hidden) ResetIdleTimer();
             };
-            element.PreviewMouseDown   += (_, _) => Tick(fromTap: true);
-            element.PreviewStylusDown  += (_, _) => Tick(fromTap: true);
-            element.PreviewTouchDown   += (_, _) => Tick(fromTap: true);
+            element.PreviewMouseDown   += (_, _) => ResetIdleTimer(fromTap: true);
+            element.PreviewStylusDown  += (_, _) => ResetIdleTimer(fromTap: true);
+            element.PreviewTouchDown   += (_, _) => ResetIdleTimer(fromTap: true);
         }
 
         // Reveal tap comes through the wake shield itself rather than the sidebars.
-        wakeShield.PreviewMouseDown  += (_, e) => { e.Handled = true; Tick(fromTap: true); };
-        wakeShield.PreviewStylusDown += (_, e) => { e.Handled = true; Tick(fromTap: true); };
-        wakeShield.PreviewTouchDown  += (_, e) => { e.Handled = true; Tick(fromTap: true); };
+        wakeShield.PreviewMouseDown  += (_, e) => { e.Handled = true; ResetIdleTimer(fromTap: true); };
+        wakeShield.PreviewStylusDown += (_, e) => { e.Handled = true; ResetIdleTimer(fromTap: true); };
+        wakeShield.PreviewTouchDown  += (_, e) => { e.Handled = true; ResetIdleTimer(fromTap: true); };
         // A resize reveals the sidebars, because their hidden offsets were computed for the old
         // layout.
-        SizeChanged += (_, _) => Tick();
+        SizeChanged += (_, _) => ResetIdleTimer();
         Loaded += (_, _) => _sidebarIdleTimer.Start();
 
         _sidebarsHidden = () => hidden;
@@ -651,7 +650,7 @@ public partial class PresentWindow : Window
             }
             else
             {
-                Tick(fromTap);
+                ResetIdleTimer(fromTap);
             }
         };
     }
@@ -724,11 +723,10 @@ public partial class PresentWindow : Window
         int targetIndex = _viewModel.IndexOf(slide);
         if (targetIndex < 0) return;
 
-        // The name and the comparison are at odds. The value is true when the target comes before
-        // the current slide, and it is passed as enterFullyRevealed, so going back shows the slide
-        // fully revealed as Previous does.
-        bool outgoingIsForward = targetIndex < _viewModel.CurrentSlideIndex;
-        _viewModel.GoToSlide(targetIndex, useConfiguredTransition: false, outgoingIsForward);
+        // True when the target comes before the current slide; it is passed as enterFullyRevealed,
+        // so going back shows the slide fully revealed as Previous does.
+        bool isBackward = targetIndex < _viewModel.CurrentSlideIndex;
+        _viewModel.GoToSlide(targetIndex, useConfiguredTransition: false, isBackward);
         ToggleSlideFilmstrip();
     }
 
