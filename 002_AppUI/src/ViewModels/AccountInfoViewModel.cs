@@ -199,7 +199,7 @@ public class AccountInfoViewModel : ObservableObject
             // UseShellExecute is needed for the mailto link to open the default mail handler.
             Process.Start(new ProcessStartInfo(mailto) { UseShellExecute = true });
         }
-        catch (System.ComponentModel.Win32Exception) { }
+        catch (Win32Exception) { }
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
     private int _currentSlideIndex;
     private int _revealStep;
     private bool _isAssetLibraryVisible;
-    private readonly HashSet<System.Guid> _sessionAddedSlideIds = new();
+    private readonly HashSet<Guid> _sessionAddedSlideIds = new();
 
     public int CurrentSlideIndex
     {
@@ -29,9 +29,9 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
         private set => SetProperty(ref _currentSlideIndex, value);
     }
 
-    public event System.EventHandler? ExitRequested;
-    public event System.EventHandler<SlideChangedEventArgs>? SlideChanged;
-    public event System.EventHandler<RevealStepEventArgs>? RevealStepChanged;
+    public event EventHandler? ExitRequested;
+    public event EventHandler<SlideChangedEventArgs>? SlideChanged;
+    public event EventHandler<RevealStepEventArgs>? RevealStepChanged;
 
     public PresentViewModel(
         IReadOnlyList<Slide> slides,
@@ -57,7 +57,7 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
         HideAssetLibraryCommand = new RelayCommand(() => IsAssetLibraryVisible = false);
         // Clamped so a stale start index lands on a real slide, e.g. 7 with 5 slides becomes 4; an
         // empty list keeps 0 and CurrentSlide stays null.
-        _currentSlideIndex = _slides.Count == 0 ? 0 : System.Math.Clamp(startSlideIndex, 0, _slides.Count - 1);
+        _currentSlideIndex = _slides.Count == 0 ? 0 : Math.Clamp(startSlideIndex, 0, _slides.Count - 1);
         _revealStep = 0;
         ActivePart = activePart;
 
@@ -65,7 +65,7 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
         PreviousCommand = new RelayCommand(Previous);
         // Home jumps without a transition and starts the first slide unrevealed.
         HomeCommand = new RelayCommand(() => GoToSlide(0, useConfiguredTransition: false, enterFullyRevealed: false));
-        ExitCommand = new RelayCommand(() => ExitRequested?.Invoke(this, System.EventArgs.Empty));
+        ExitCommand = new RelayCommand(() => ExitRequested?.Invoke(this, EventArgs.Empty));
     }
 
     public int RevealStep
@@ -148,7 +148,7 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
                 var previousClick = RevealController.PreviousClickOrder(current, RevealStep) ?? 0;
                 var oldStep = RevealStep;
                 // Floored at 0 so a step below zero is never stored.
-                RevealStep = System.Math.Max(previousClick, 0);
+                RevealStep = Math.Max(previousClick, 0);
                 RevealStepChanged?.Invoke(this, new RevealStepEventArgs(oldStep, IsReveal: false));
                 return;
             }
@@ -253,7 +253,7 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
 
         // Deleting the last slide moves back one; otherwise the next slide slides into the same
         // index.
-        var newIndex = System.Math.Min(_currentSlideIndex, _slides.Count - 1);
+        var newIndex = Math.Min(_currentSlideIndex, _slides.Count - 1);
         var rebound = _slides[newIndex];
         // Set directly rather than through GoToSlide, which would ignore an index equal to the
         // current one.
@@ -292,7 +292,7 @@ public class PresentViewModel : ObservableObject, IHostsAssetLibrary
     }
 }
 
-public sealed class SlideChangedEventArgs : System.EventArgs
+public sealed class SlideChangedEventArgs : EventArgs
 {
     public Slide? OldSlide { get; }
     public Slide NewSlide { get; }

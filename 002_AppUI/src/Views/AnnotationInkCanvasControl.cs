@@ -11,22 +11,22 @@ namespace App.UI.Views;
 /// <summary>
 /// InkCanvas with a custom dynamic renderer.
 /// </summary>
-public class AnnotationInkCanvasControl : System.Windows.Controls.InkCanvas
+public class AnnotationInkCanvasControl : InkCanvas
 {
     /// <summary>
     /// Swapped in as the InkCanvas DynamicRenderer; toolbox is assigned later through SetToolbox.
     /// </summary>
-    private readonly App.Annotation.BrushDynamicRenderer _brushRenderer;
+    private readonly BrushDynamicRenderer _brushRenderer;
     private bool _contactActive;
 
     public AnnotationInkCanvasControl()
     {
-        _brushRenderer = new App.Annotation.BrushDynamicRenderer();
+        _brushRenderer = new BrushDynamicRenderer();
         DynamicRenderer = _brushRenderer;
         Loaded += (_, _) => FlushDynamicRenderer();
     }
 
-    public void SetToolbox(App.Annotation.AnnotationToolbox toolbox)
+    public void SetToolbox(AnnotationToolbox toolbox)
     {
         _brushRenderer.Toolbox = toolbox;
     }
@@ -41,15 +41,15 @@ public class AnnotationInkCanvasControl : System.Windows.Controls.InkCanvas
     /// Marks the stroke boundary before base handling, so the renderer sees the new stroke before
     /// any of its points.
     /// </summary>
-    protected override void OnPreviewStylusDown(System.Windows.Input.StylusDownEventArgs e)
+    protected override void OnPreviewStylusDown(StylusDownEventArgs e)
     {
         _brushRenderer.NotifyStrokeBoundary();
         _contactActive = true;
-        App.Annotation.DiagnosticLogBuffer.Append("wet_ink_diagnostic.log", "StylusDown");
+        DiagnosticLogBuffer.Append("wet_ink_diagnostic.log", "StylusDown");
         base.OnPreviewStylusDown(e);
     }
 
-    protected override void OnPreviewStylusUp(System.Windows.Input.StylusEventArgs e)
+    protected override void OnPreviewStylusUp(StylusEventArgs e)
     {
         _contactActive = false;
         base.OnPreviewStylusUp(e);
@@ -64,7 +64,7 @@ public class AnnotationInkCanvasControl : System.Windows.Controls.InkCanvas
         _contactActive = false;
         base.OnStrokeCollected(e);
         var bounds = e.Stroke.GetBounds();
-        App.Annotation.DiagnosticLogBuffer.Append(
+        DiagnosticLogBuffer.Append(
             "wet_ink_diagnostic.log",
             $"StrokeCollected points={e.Stroke.StylusPoints.Count} bounds=({bounds.X:F1},{bounds.Y:F1} {bounds.Width:F1}x{bounds.Height:F1})");
 
@@ -100,7 +100,7 @@ public class AnnotationInkCanvasControl : System.Windows.Controls.InkCanvas
         // Turning it off and back on resets the renderer; it stays off unless the mode is Ink.
         DynamicRenderer.Enabled = false;
         DynamicRenderer.Enabled = EditingMode == InkCanvasEditingMode.Ink;
-        App.Annotation.DiagnosticLogBuffer.Append(
+        DiagnosticLogBuffer.Append(
             "wet_ink_diagnostic.log",
             $"flush mode={EditingMode} enabled={DynamicRenderer.Enabled}");
     }

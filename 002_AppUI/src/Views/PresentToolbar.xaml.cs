@@ -872,7 +872,7 @@ public partial class PresentToolbar : UserControl
         double hideOffset = _anchoredRight
             ? _overlayLayer.ActualWidth - PeekWidth - currentLeft
             : PeekWidth - ActualWidth - currentLeft;
-        HideTransform.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, new DoubleAnimation(hideOffset, AnimationDuration));
+        HideTransform.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(hideOffset, AnimationDuration));
         ToolbarBody.BeginAnimation(OpacityProperty, new DoubleAnimation(HiddenOpacity, AnimationDuration));
         ShowRevealShield();
         UpdateToggleTabIcon();
@@ -933,7 +933,7 @@ public partial class PresentToolbar : UserControl
     {
         _isHidden = false;
         ToolbarFreezeDiagnosticLog.Log("ToolbarAutoHide SHOW");
-        HideTransform.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, new DoubleAnimation(0, AnimationDuration));
+        HideTransform.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(0, AnimationDuration));
         ToolbarBody.BeginAnimation(OpacityProperty, new DoubleAnimation(0.95, AnimationDuration));
         UpdateToggleTabIcon();
         // Pairs with the 350 ms collapse timer. A reveal through the shield leaves the shield for
