@@ -1,9 +1,11 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Windows;
 using App.Core.Models;
 using App.Core.Mvvm;
 using App.Core.Services;
+using App.UI.Dialogs;
 
 namespace App.UI.ViewModels;
 
@@ -275,10 +277,10 @@ public class AssetLibraryViewModel : ObservableObject
     {
         // The dialog is owned by the active window, such as an open picker, and falls back to
         // MainWindow when no window is active.
-        var owner = System.Windows.Application.Current.Windows.OfType<System.Windows.Window>().FirstOrDefault(w => w.IsActive)
-                    ?? System.Windows.Application.Current.MainWindow;
-        return UI.Dialogs.CenteredMessageBox.Show(owner, message, "Delete", System.Windows.MessageBoxButton.YesNo,
-                   System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Yes;
+        var owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
+                    ?? Application.Current.MainWindow;
+        return CenteredMessageBox.Show(owner, message, "Delete", MessageBoxButton.YesNo,
+                   MessageBoxImage.Warning) == MessageBoxResult.Yes;
     }
 
     private void ImportAsset()
