@@ -136,7 +136,7 @@ public sealed class EditorRuler : FrameworkElement
         // orientation.
         var slideLength = isHorizontal ? 1920d : 1080d;
         var lineLength = isHorizontal ? ActualHeight : ActualWidth;
-        var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
 
         var tickPen = new Pen(TickBrush, 1);
         tickPen.Freeze();
@@ -169,7 +169,7 @@ public sealed class EditorRuler : FrameworkElement
                     LabelTypeface,
                     LabelFontSize,
                     TickBrush,
-                    dpi);
+                    pixelsPerDip);
                 dc.DrawText(
                     text,
                     isHorizontal
