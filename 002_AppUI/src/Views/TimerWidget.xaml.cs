@@ -27,7 +27,7 @@ public partial class TimerWidget : System.Windows.Controls.UserControl
     private static readonly Brush NormalBrush = Brushes.White;
     private static readonly Brush PulseBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0x57, 0x57));
 
-    private readonly DispatcherTimer _tick = new DispatcherTimer(DispatcherPriority.Normal)
+    private readonly DispatcherTimer _tickTimer = new DispatcherTimer(DispatcherPriority.Normal)
     {
         Interval = TimeSpan.FromMilliseconds(200),
     };
@@ -45,7 +45,7 @@ public partial class TimerWidget : System.Windows.Controls.UserControl
     public TimerWidget()
     {
         InitializeComponent();
-        _tick.Tick += (_, _) => OnTick();
+        _tickTimer.Tick += (_, _) => OnTick();
     }
 
     public void Configure(Canvas overlay)
@@ -112,7 +112,7 @@ public partial class TimerWidget : System.Windows.Controls.UserControl
             Canvas.SetTop(this, 24);
         }
 
-        _tick.Start();
+        _tickTimer.Start();
     }
 
     private void Stop_Click(object sender, RoutedEventArgs e)
@@ -122,7 +122,7 @@ public partial class TimerWidget : System.Windows.Controls.UserControl
 
     public void StopAll()
     {
-        _tick.Stop();
+        _tickTimer.Stop();
         // Clear any in-flight expiry fade so its Completed handler can't
         // collapse the view behind a fresh Start.
         CountdownView.BeginAnimation(UIElement.OpacityProperty, null);
@@ -168,7 +168,7 @@ public partial class TimerWidget : System.Windows.Controls.UserControl
     private void Finish()
     {
         _isFinished = true;
-        _tick.Stop();
+        _tickTimer.Stop();
         // Show "Time's up!" in a smaller red font.
         CountdownText.Text = "Time's up!";
         CountdownText.FontSize = 44;
