@@ -600,7 +600,7 @@ public partial class PresentWindow : Window
             wakeShield.Visibility = Visibility.Visible;
         }
 
-        void ResetIdleTimer(bool fromTap = false)
+        void RevealAndResetIdleTimer(bool fromTap = false)
         {
             Reveal(fromTap);
             // Any interaction restarts the full 10 s idle countdown.
@@ -624,20 +624,20 @@ public partial class PresentWindow : Window
             {
                 // Hovering only resets the idle timer while the sidebars are visible. Hovering
                 // over the hidden strip does not bring them back.
-                if (!hidden) ResetIdleTimer();
+                if (!hidden) RevealAndResetIdleTimer();
             };
-            element.PreviewMouseDown   += (_, _) => ResetIdleTimer(fromTap: true);
-            element.PreviewStylusDown  += (_, _) => ResetIdleTimer(fromTap: true);
-            element.PreviewTouchDown   += (_, _) => ResetIdleTimer(fromTap: true);
+            element.PreviewMouseDown   += (_, _) => RevealAndResetIdleTimer(fromTap: true);
+            element.PreviewStylusDown  += (_, _) => RevealAndResetIdleTimer(fromTap: true);
+            element.PreviewTouchDown   += (_, _) => RevealAndResetIdleTimer(fromTap: true);
         }
 
         // Reveal tap comes through the wake shield itself rather than the sidebars.
-        wakeShield.PreviewMouseDown  += (_, e) => { e.Handled = true; ResetIdleTimer(fromTap: true); };
-        wakeShield.PreviewStylusDown += (_, e) => { e.Handled = true; ResetIdleTimer(fromTap: true); };
-        wakeShield.PreviewTouchDown  += (_, e) => { e.Handled = true; ResetIdleTimer(fromTap: true); };
+        wakeShield.PreviewMouseDown  += (_, e) => { e.Handled = true; RevealAndResetIdleTimer(fromTap: true); };
+        wakeShield.PreviewStylusDown += (_, e) => { e.Handled = true; RevealAndResetIdleTimer(fromTap: true); };
+        wakeShield.PreviewTouchDown  += (_, e) => { e.Handled = true; RevealAndResetIdleTimer(fromTap: true); };
         // A resize reveals the sidebars, because their hidden offsets were computed for the old
         // layout.
-        SizeChanged += (_, _) => ResetIdleTimer();
+        SizeChanged += (_, _) => RevealAndResetIdleTimer();
         Loaded += (_, _) => _sidebarIdleTimer.Start();
 
         _sidebarsHidden = () => hidden;
@@ -650,7 +650,7 @@ public partial class PresentWindow : Window
             }
             else
             {
-                ResetIdleTimer(fromTap);
+                RevealAndResetIdleTimer(fromTap);
             }
         };
     }
