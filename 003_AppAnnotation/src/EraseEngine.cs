@@ -22,13 +22,12 @@ public static class EraseEngine
 
         // Locked strokes are filtered out here and never enter the working copy, so the erase
         // cannot touch them.
-        var unlockedFlips = inkCanvas.Strokes.Where(s => !AnnotationStrokeConverter.IsLocked(s)).ToList();
-        var effectiveLockedFlips = inkCanvas.Strokes.Count - unlockedFlips.Count;
-        AnnotationDiagnosticLog.Log($"EraseEngine.TryErase totalStrokes={inkCanvas.Strokes.Count} unlockedStrokes={unlockedFlips.Count} " +
-            $"lockedStrokes={effectiveLockedFlips}");
+        var unlocked = inkCanvas.Strokes.Where(s => !AnnotationStrokeConverter.IsLocked(s)).ToList();
+        var lockedCount = inkCanvas.Strokes.Count - unlocked.Count;
+        AnnotationDiagnosticLog.Log($"EraseEngine.TryErase totalStrokes={inkCanvas.Strokes.Count} unlockedStrokes={unlocked.Count} " +
+            $"lockedStrokes={lockedCount}");
 
         // LOCKED strokes are invisible to the eraser — excluded before WPF's Erase runs.
-        var unlocked = unlockedFlips;
         if (unlocked.Count == 0)
         {
             return false;
@@ -38,13 +37,13 @@ public static class EraseEngine
         // whoever handles the result.
         var workingStrokes = new StrokeCollection(unlocked);
         // The tip is a circle whose diameter is DiameterPx, centred on the single point position.
-        var styluShape = new EllipseStylusShape(diameterPx, diameterPx);
+        var stylusShape = new EllipseStylusShape(diameterPx, diameterPx);
 
         // Erase replaces hit strokes in the working collection with new ones — the originals stay intact.
         // Track WHICH ORIGINAL stroke produced each surviving working-canvas stroke by
         // diffing geometry: a stroke either survived unchanged (identical point list)
         // or was replaced by a split (different point list, or absent entirely).
-        workingStrokes.Erase(new[] { position }, styluShape);
+        workingStrokes.Erase(new[] { position }, stylusShape);
 
         // Claiming a working stroke stops two originals with identical points from both matching
         // the same survivor.
