@@ -152,10 +152,10 @@ public class BrushDynamicRenderer : DynamicRenderer
     {
         var drawingAttributes = DrawingAttributes;
         // With no drawing attributes the tool is treated as Pen, so custom drawing still applies.
-        int liveToolType = drawingAttributes != null ? (int)AnnotationStrokeConverter.GetToolType(drawingAttributes) : (int)ToolType.Pen;
-        bool isBrush = liveToolType == (int)ToolType.Brush;
-        bool isPen = liveToolType == (int)ToolType.Pen;
-        bool isSmallTip = liveToolType == (int)ToolType.SmallTip;
+        var liveToolType = drawingAttributes != null ? AnnotationStrokeConverter.GetToolType(drawingAttributes) : ToolType.Pen;
+        bool isBrush = liveToolType == ToolType.Brush;
+        bool isPen = liveToolType == ToolType.Pen;
+        bool isSmallTip = liveToolType == ToolType.SmallTip;
         bool isCustomDynamicTool = isBrush || isPen || isSmallTip;
 
         // First batch: reset state.
@@ -244,7 +244,7 @@ public class BrushDynamicRenderer : DynamicRenderer
                     // gives 0.15+0.85*0.5 = 0.575.
                     var taper = _pointIndex >= StartTaperSamples
                         ? 1.0
-                        : 0.15 + (1 - 0.15) * (_pointIndex / (double)StartTaperSamples);
+                        : BrushDynamics.BrushTaperFloor + (1 - BrushDynamics.BrushTaperFloor) * (_pointIndex / (double)StartTaperSamples);
                     // Floored at 5% of base width so a fast, tapered segment never vanishes.
                     width = Math.Max(baseWidth * _ema * taper, baseWidth * BrushDynamics.FinalFloor);
                 }
@@ -274,7 +274,7 @@ public class BrushDynamicRenderer : DynamicRenderer
                 // Dots are at least 0.5 px wide so a very thin base width still leaves a visible
                 // mark.
                 var penWidth = isBrush
-                    ? Math.Max(baseWidth * 0.15, 0.5)
+                    ? Math.Max(baseWidth * BrushDynamics.BrushTaperFloor, 0.5)
                     : Math.Max(baseWidth * BrushDynamics.PenPressureToWidthFactor(sp.PressureFactor), 0.5);
                 var radius = penWidth / 2;
                 drawingContext.DrawEllipse(fill, null, point, radius, radius);
