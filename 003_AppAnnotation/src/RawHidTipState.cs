@@ -30,7 +30,7 @@ public static class RawHidTipState
         // a later one.
         Volatile.Write(ref _lastWidth, width);
         Volatile.Write(ref _lastSampleTickCount64, Environment.TickCount64);
-        DiagnosticLogBuffer.Append($"flip_timing_diagnostic.log", $"RawHidTipState.ReportSample width={width} isFlip={App.Core.PenAutoDetectClassifier.IsFlipTip(width)} tick={Environment.TickCount64} at={DateTime.UtcNow:HH:mm:ss.fff}");
+        DiagnosticLogBuffer.Append("flip_timing_diagnostic.log", $"RawHidTipState.ReportSample width={width} isFlip={App.Core.PenAutoDetectClassifier.IsFlipTip(width)} tick={Environment.TickCount64} at={DateTime.UtcNow:HH:mm:ss.fff}");
         // Lock-free check skips the lock when no capture runs; the ?. inside covers a Stop that
         // lands between the check and the lock.
         if (Volatile.Read(ref _recordingBuffer) != null)
@@ -82,7 +82,7 @@ public static class RawHidTipState
         // Only the tick is reset; the old width stays but cannot be read until a new sample
         // refreshes the tick.
         Volatile.Write(ref _lastSampleTickCount64, long.MinValue);
-        DiagnosticLogBuffer.Append($"flip_timing_diagnostic.log", $"RawHidTipState.Invalidate tick={Environment.TickCount64} at={DateTime.UtcNow:HH:mm:ss.fff}");
+        DiagnosticLogBuffer.Append("flip_timing_diagnostic.log", $"RawHidTipState.Invalidate tick={Environment.TickCount64} at={DateTime.UtcNow:HH:mm:ss.fff}");
     }
 
     /// <summary>
@@ -98,20 +98,20 @@ public static class RawHidTipState
         {
             // No sample at all since the last Invalidate (or ever) — treat as no correction
             // available rather than computing an age from long.MinValue.
-            DiagnosticLogBuffer.Append($"flip_timing_diagnostic.log", $"RawHidTipState.TryGetIsInvertedTip result=NO_SAMPLE (invalidated/never set) tick={now} at={DateTime.UtcNow:HH:mm:ss.fff}");
+            DiagnosticLogBuffer.Append("flip_timing_diagnostic.log", $"RawHidTipState.TryGetIsInvertedTip result=NO_SAMPLE (invalidated/never set) tick={now} at={DateTime.UtcNow:HH:mm:ss.fff}");
             return false;
         }
         var age = now - lastSampleTick;
         // Samples more than 250 ms old count as no reading; exactly 250 ms still counts as fresh.
         if (age > 250)
         {
-            DiagnosticLogBuffer.Append($"flip_timing_diagnostic.log", $"RawHidTipState.TryGetIsInvertedTip result=STALE ageMs={age} staleThresholdMs=250 tick={now} at={DateTime.UtcNow:HH:mm:ss.fff}");
+            DiagnosticLogBuffer.Append("flip_timing_diagnostic.log", $"RawHidTipState.TryGetIsInvertedTip result=STALE ageMs={age} staleThresholdMs=250 tick={now} at={DateTime.UtcNow:HH:mm:ss.fff}");
             return false;
         }
         // The width may already be newer than the tick checked above; classification uses whatever
         // is latest.
         isInvertedTip = App.Core.PenAutoDetectClassifier.IsFlipTip(Volatile.Read(ref _lastWidth));
-        DiagnosticLogBuffer.Append($"flip_timing_diagnostic.log", $"RawHidTipState.TryGetIsInvertedTip result=FRESH isInvertedTip={isInvertedTip} ageMs={age} tick={now} at={DateTime.UtcNow:HH:mm:ss.fff}");
+        DiagnosticLogBuffer.Append("flip_timing_diagnostic.log", $"RawHidTipState.TryGetIsInvertedTip result=FRESH isInvertedTip={isInvertedTip} ageMs={age} tick={now} at={DateTime.UtcNow:HH:mm:ss.fff}");
         return true;
     }
 }
