@@ -56,13 +56,11 @@ public static class ShapeGeometryBuilder
 		if (rect.Width < MinSizePx && rect.Height < MinSizePx)
 			return Array.Empty<Point>();
 		var apex = new Point(rect.Left + rect.Width / 2, rect.Top);
-		var bl = rect.BottomLeft;
-		var br = rect.BottomRight;
 		return SamplePath(new List<Point>
 		{
 			apex,
-			br,
-			bl,
+			rect.BottomRight,
+			rect.BottomLeft,
 			apex
 		});
 	}
