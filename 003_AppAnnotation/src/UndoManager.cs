@@ -50,11 +50,11 @@ public class UndoManager
     /// Redoing a restore reads the originals from the elements again, so only the undo needs the
     /// snapshots and the removed strokes.
     /// </summary>
-    public void PushRestoreOriginal(Guid slideId, IReadOnlyList<AnnotationStroke> removedStrokes, IReadOnlyList<ElementGeometrySnapshot> elements)
+    public void PushRestoreOriginal(Guid slideId, IReadOnlyList<AnnotationStroke> removedStrokes, IReadOnlyList<ElementGeometrySnapshot> elementGeometry)
     {
         Push(slideId,
-            new UndoEntry { Kind = UndoKind.UndoRestoreOriginal, Strokes = removedStrokes, ElementGeometry = elements },
-            new UndoEntry { Kind = UndoKind.RestoreOriginal, Strokes = removedStrokes, ElementGeometry = elements });
+            new UndoEntry { Kind = UndoKind.UndoRestoreOriginal, Strokes = removedStrokes, ElementGeometry = elementGeometry },
+            new UndoEntry { Kind = UndoKind.RestoreOriginal, Strokes = removedStrokes, ElementGeometry = elementGeometry });
     }
 
     public void PushInsertElement(Guid slideId, SlideElement element)
