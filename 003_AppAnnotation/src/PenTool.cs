@@ -41,7 +41,7 @@ public class PenTool : IAnnotationTool
         InvertedColor ??= Color;
     }
 
-        public ToolType Tool => ToolType.Pen;
+    public ToolType Tool => ToolType.Pen;
 
     public void Activate(InkCanvas inkCanvas)
     {
