@@ -81,7 +81,7 @@ internal class PptxShapeTreeParser(
         ParseChildren(group, composed, slideId, elements);
     }
 
-    private void ParseShape(DocumentFormat.OpenXml.Presentation.Shape shape, EmuTransform transform, Guid slideId,
+    private void ParseShape(P.Shape shape, EmuTransform transform, Guid slideId,
         List<SlideElement> elements)
     {
         var geometry = ResolveGeometry(shape.ShapeProperties?.Transform2D, transform);
@@ -132,14 +132,14 @@ internal class PptxShapeTreeParser(
 
         if (!AddShapeElement(elements, slideId, ElementKind.Rectangle, geometry.Value, shape.ShapeProperties!))
         {
-            var previewType = preset?.ToString() ?? "shape";
-            SkippedNotes.Add($"shape type '{previewType}' has no visible fill, skipped");
+            var shapeType = preset?.ToString() ?? "shape";
+            SkippedNotes.Add($"shape type '{shapeType}' has no visible fill, skipped");
         }
     }
 
     private bool TryAddCustomGeometryElement(List<SlideElement> elements, Guid slideId,
         (double X, double Y, double Width, double Height, double Rotation) geometry,
-        DocumentFormat.OpenXml.Presentation.ShapeProperties shapeProperties,
+        P.ShapeProperties shapeProperties,
         A.CustomGeometry customGeometry)
     {
         // A shape filled with an image becomes an image element.
@@ -223,7 +223,7 @@ internal class PptxShapeTreeParser(
 
     private bool AddShapeElement(List<SlideElement> elements, Guid slideId, ElementKind kind,
         (double X, double Y, double Width, double Height, double Rotation) geometry,
-        DocumentFormat.OpenXml.Presentation.ShapeProperties shapeProperties)
+        P.ShapeProperties shapeProperties)
     {
         var (strokeColor, strokeThickness) = ResolveStroke(shapeProperties);
         var fillColor = kind == ElementKind.Rectangle ? ResolveShapeFillColor(shapeProperties) : null;
@@ -242,7 +242,7 @@ internal class PptxShapeTreeParser(
 
     #region Paint resolution
 
-    private string? ResolveShapeFillColor(DocumentFormat.OpenXml.Presentation.ShapeProperties shapeProperties)
+    private string? ResolveShapeFillColor(P.ShapeProperties shapeProperties)
     {
         var solidFill = shapeProperties?.GetFirstChild<A.SolidFill>();
         if (solidFill is not null)
@@ -252,7 +252,7 @@ internal class PptxShapeTreeParser(
         return ResolveFirstGradientStop(shapeProperties?.GetFirstChild<A.GradientFill>());
     }
 
-    private (string? color, double? thickness) ResolveStroke(DocumentFormat.OpenXml.Presentation.ShapeProperties shapeProperties)
+    private (string? color, double? thickness) ResolveStroke(P.ShapeProperties shapeProperties)
     {
         var outline = shapeProperties?.GetFirstChild<A.Outline>();
         if (outline is null || outline.GetFirstChild<A.NoFill>() is not null)
@@ -346,7 +346,7 @@ internal class PptxShapeTreeParser(
             || name.Contains("Connector", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool HasArrowhead(DocumentFormat.OpenXml.Presentation.ShapeProperties? shapeProperties)
+    private static bool HasArrowhead(P.ShapeProperties? shapeProperties)
     {
         var outline = shapeProperties?.GetFirstChild<A.Outline>();
         var headEnd = outline?.GetFirstChild<A.HeadEnd>()?.Type?.Value;
