@@ -1,4 +1,3 @@
-// Code/Import/Internal/PptxTextExtractor.cs
 using App.Core.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
@@ -39,23 +38,23 @@ internal class PptxTextExtractor
       .FirstOrDefault(rp => rp != null);
 
     // FontSize is in hundredths of a point, so 2400 becomes 24 pt.
-    var fontSize = ((double?)firstRunProps?.FontSize?.Value / 100.0 ?? DefaultFontSizePt) * groupScale;
+    var fontSize = (firstRunProps?.FontSize?.Value / 100.0 ?? DefaultFontSizePt) * groupScale;
     var bold = firstRunProps?.Bold?.Value ?? false;
     var color = _colorResolver.ResolveSolidFill(firstRunProps?.GetFirstChild<SolidFill>()) ?? "#1F2937";
     var fontFamily = firstRunProps?.GetFirstChild<LatinFont>()?.Typeface?.Value;
     
     // ファイル独自：AutoFit による FontScale（縮小率）
-    var fontScalePermille = textBody.BodyProperties?.GetFirstChild<NormalAutoFit>()?.FontScale?.Value ?? 100000;
+    var fontScale = textBody.BodyProperties?.GetFirstChild<NormalAutoFit>()?.FontScale?.Value ?? 100000;
     // FontScale is in thousandths of a percent, so 100000 means no shrink. This must run before
     // the canvas conversion and line spacing, which both depend on the shrunk size.
-    fontSize *= fontScalePermille / 100000.0;
+    fontSize *= fontScale / 100000.0;
 
     // Converts points to canvas units: 1 pt is 12700 EMU, and the slide height maps to a 1080-unit
     // canvas. Example: 18 pt on a 6858000 EMU slide gives 18 × 12700 / 6858000 × 1080 = 36.
     var fontSizeCrs = fontSize * 12700.0 / _slideHeightEmu * 1080.0;
 
     var lineSpacingPt = ResolveLineSpacingPt(
-      paragraphs.FirstOrDefault()?.ParagraphProperties, fontSize, groupScale, fontScalePermille);
+      paragraphs.FirstOrDefault()?.ParagraphProperties, fontSize, groupScale, fontScale);
     var lineSpacing = lineSpacingPt.HasValue
       ? (double?)(lineSpacingPt.Value * 12700.0 / _slideHeightEmu * 1080.0)
       : null;
@@ -106,7 +105,7 @@ internal class PptxTextExtractor
   /// （標準的な行頭間隔 1 倍≒行高 1.2 倍を仮定）。
   /// </summary>
   private static double? ResolveLineSpacingPt(
-    ParagraphProperties? paragraphProperties, double fontSizePt, double groupScale, int fontScalePermille)
+    ParagraphProperties? paragraphProperties, double fontSizePt, double groupScale, int fontScale)
   {
     var lineSpacing = paragraphProperties?.GetFirstChild<LineSpacing>();
 
@@ -115,7 +114,7 @@ internal class PptxTextExtractor
     {
       // Absolute spacing is stored in hundredths of a point and is not yet scaled, so both group
       // and autofit scales are applied here to match the font size.
-      return (spacingPoints.Value / 100.0) * groupScale * (fontScalePermille / 100000.0);
+      return (spacingPoints.Value / 100.0) * groupScale * (fontScale / 100000.0);
     }
 
     var spacingPercent = lineSpacing?.GetFirstChild<SpacingPercent>()?.Val?.Value;

@@ -1,4 +1,3 @@
-// Code/Import/Internal/PptxTextInfo.cs
 using App.Core.Models;
 
 namespace App.Import.Internal;
