@@ -62,14 +62,14 @@ internal static class PptxEotFontDecoder
                 pos = CheckedAdd(pos, 4); // rootStringCheckSum
                 pos = CheckedAdd(pos, 4); // EUDCCodePage
                 pos = CheckedAdd(pos, 2); // padding
-                var charsetBlockLen = ReadUInt16(eot, ref pos);
-                pos = CheckedAdd(pos, charsetBlockLen); // signature block
+                var signatureSize = ReadUInt16(eot, ref pos);
+                pos = CheckedAdd(pos, signatureSize); // signature block
                 pos = CheckedAdd(pos, 4); // reserved
-                var characterCount = ReadUInt32(eot, ref pos);
-                // Counts above int.MaxValue cannot be a position in a byte array, so the blob is
+                var eudcFontSize = ReadUInt32(eot, ref pos);
+                // Sizes above int.MaxValue cannot be a position in a byte array, so the blob is
                 // treated as unusable.
-                if (characterCount > int.MaxValue) return null;
-                pos = CheckedAdd(pos, (int)characterCount);
+                if (eudcFontSize > int.MaxValue) return null;
+                pos = CheckedAdd(pos, (int)eudcFontSize);
             }
         }
 
