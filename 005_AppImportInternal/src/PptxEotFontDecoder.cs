@@ -64,7 +64,7 @@ internal static class PptxEotFontDecoder
                 pos = CheckedAdd(pos, 2); // padding
                 var signatureSize = ReadUInt16(eot, ref pos);
                 pos = CheckedAdd(pos, signatureSize); // signature block
-                pos = CheckedAdd(pos, 4); // reserved
+                pos = CheckedAdd(pos, 4); // EUDCFlags
                 var eudcFontSize = ReadUInt32(eot, ref pos);
                 // Sizes above int.MaxValue cannot be a position in a byte array, so the blob is
                 // treated as unusable.
