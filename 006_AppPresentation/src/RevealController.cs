@@ -179,7 +179,7 @@ public static partial class RevealController
 
     public static int? NextClickOrder(Slide slide, int afterStep)
     {
-        System.Collections.Generic.List<int> greater = slide.Elements
+        List<int> greater = slide.Elements
             .Where(element => element.ClickOrder > afterStep)
             .Select(element => element.ClickOrder)
             .ToList();
@@ -190,7 +190,7 @@ public static partial class RevealController
 
     public static int? PreviousClickOrder(Slide slide, int beforeStep)
     {
-        System.Collections.Generic.List<int> lower = slide.Elements
+        List<int> lower = slide.Elements
             .Where(element => element.ClickOrder < beforeStep)
             .Select(element => element.ClickOrder)
             .ToList();
@@ -203,7 +203,7 @@ public static partial class RevealController
     /// Clears any running animations and directly sets an element to its static state —
     /// used by <see cref="ApplyState"/>, which runs once per rendered click.
     /// </summary>
-    private static void SetInstantState(FrameworkElement visual, Core.Models.AnimationType animation, bool revealed)
+    private static void SetInstantState(FrameworkElement visual, AnimationType animation, bool revealed)
     {
         // Passing null removes any running or held animation; otherwise the held animated value
         // would override the local values set below.
@@ -236,15 +236,15 @@ public static partial class RevealController
         visual.Opacity = 0;
         switch (animation)
         {
-            case Core.Models.AnimationType.FlyLeft:
+            case AnimationType.FlyLeft:
                 // The hidden state is the animation's start position, so a later RevealStep moves
                 // from here to zero.
                 if (translate is not null) translate.X = -FlyOffset;
                 break;
-            case Core.Models.AnimationType.FlyUp:
+            case AnimationType.FlyUp:
                 if (translate is not null) translate.Y = FlyOffset;
                 break;
-            case Core.Models.AnimationType.Zoom:
+            case AnimationType.Zoom:
                 if (scale is not null)
                 {
                     scale.ScaleX = ZoomStartScale;
@@ -255,9 +255,9 @@ public static partial class RevealController
         }
     }
 
-    private static void AnimateState(FrameworkElement visual, Core.Models.AnimationType animation, int durationMs, bool revealed)
+    private static void AnimateState(FrameworkElement visual, AnimationType animation, int durationMs, bool revealed)
     {
-        if (animation == Core.Models.AnimationType.None)
+        if (animation == AnimationType.None)
         {
             visual.BeginAnimation(UIElement.OpacityProperty, null);
             visual.Opacity = revealed ? 1 : 0;
@@ -275,21 +275,21 @@ public static partial class RevealController
 
         switch (animation)
         {
-            case Core.Models.AnimationType.FlyLeft:
+            case AnimationType.FlyLeft:
                 translate?.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(
                     revealed ? -FlyOffset : 0, revealed ? 0 : -FlyOffset, duration)
                 {
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
                 });
                 break;
-            case Core.Models.AnimationType.FlyUp:
+            case AnimationType.FlyUp:
                 translate?.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(
                     revealed ? FlyOffset : 0, revealed ? 0 : FlyOffset, duration)
                 {
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
                 });
                 break;
-            case Core.Models.AnimationType.Zoom:
+            case AnimationType.Zoom:
                 scale?.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(
                     revealed ? ZoomStartScale : 1, revealed ? 1 : ZoomStartScale, duration));
                 scale?.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(
