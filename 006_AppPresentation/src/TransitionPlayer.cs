@@ -55,10 +55,9 @@ public static class TransitionPlayer
 
         void Slide(FrameworkElement target, double from, double to)
         {
-            var transforms = GetTransforms(target);
             // An element without a TranslateTransform inside a TransformGroup is left in place and
             // not counted, so it never holds back completion.
-            if (transforms.Translate is not { } translate)
+            if (GetTransforms(target).Translate is not { } translate)
                 return;
 
             expected++;
@@ -69,8 +68,7 @@ public static class TransitionPlayer
 
         void Zoom(FrameworkElement target, double from, double to)
         {
-            var transforms = GetTransforms(target);
-            if (transforms.Scale is not { } scale)
+            if (GetTransforms(target).Scale is not { } scale)
                 return;
 
             // Zoom adds two to the count because X and Y scale each raise their own Completed
